@@ -19,29 +19,4 @@ namespace ZalraRia.Solstice
         public const string TokenPrefix = "cyribex_solstice_";
         public const string SupportedGameVersion = "1.0.17";
     }
-
-    /// <summary>
-    /// Bit flags for the per-frame systems a season change touches.
-    /// </summary>
-    [Flags]
-    public enum SeasonFrameSystem
-    {
-        None = 0,
-        WeatherListSwap = 1 << 0,
-        EnvironmentVariants = 1 << 1,
-        MusicInvalidate = 1 << 2,
-        VisualsRepaint = 1 << 3,
-        MinimapTint = 1 << 4,
-    }
-
-    /// <summary>
-    /// Result of moving an older settings file.
-    /// </summary>
-    public enum LegacyFileOutcome
-    {
-        None,
-        Migrated,
-        KeptNew,
-        Failed,
-    }
 }

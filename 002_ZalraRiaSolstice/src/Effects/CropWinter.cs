@@ -2,16 +2,6 @@ using System;
 
 namespace ZalraRia.Solstice.Effects
 {
-    public enum CropWinterAction
-    {
-        None,
-        BeginFreeze,
-        StayFreezing,
-        ClearFreeze,
-        Survive,
-        Perish
-    }
-
     /// <summary>
     /// Counts a freeze budget down in milliseconds while this side owns the crop,
     /// starting afresh whenever ownership returns or the budget changes elsewhere.

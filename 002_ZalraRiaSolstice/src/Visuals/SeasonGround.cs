@@ -197,6 +197,18 @@ namespace ZalraRia.Solstice.Visuals
             return 1;
         }
 
+        /// <summary>Whether one more material scan fits this frame, bounded by the pixel budget.</summary>
+        public static bool NextScan(int doneThisFrame, double elapsedMs, int remaining)
+        {
+            if (remaining <= 0)
+            {
+                return false;
+            }
+
+            // The first item of a frame always runs; after it the frame stops at the budget.
+            return doneThisFrame <= 0 || elapsedMs < PixelBudgetMs;
+        }
+
         /// <summary>Whitens an RGBA frost mask, leaving the alpha untouched.</summary>
         public static void Frost(byte[] rgba, float amount, bool leaves)
         {
