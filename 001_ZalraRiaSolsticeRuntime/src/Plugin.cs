@@ -103,10 +103,10 @@ namespace ZalraRia.Solstice.Runtime
                     // explains why there is no backup.
                     log.Info(what + " carried over from " + legacyName + (result.Backup != null ? "; the old file is kept as " + Path.GetFileName(result.Backup) + "." : ". " + result.Problem));
                     return true;
-                case LegacyFileOutcome.KeptCurrent:
+                case LegacyFileOutcome.KeptNew:
                     log.Info(legacyName + " was left untouched because " + currentName + " already exists.");
                     return false;
-                case LegacyFileOutcome.Skipped:
+                case LegacyFileOutcome.Failed:
                     log.Warning(what + " not carried over from " + legacyName + " (" + result.Problem + "); the old file is untouched.");
                     return false;
                 default:
@@ -345,7 +345,7 @@ namespace ZalraRia.Solstice.Runtime
             try { SeasonWinterLook.Shutdown(); } catch (Exception error) { log?.Warning("Solstice winter look stop: " + error.GetType().Name); }
             // Unpatched before the heat, status and music systems stop, so patched game code
             // cannot call into them once they are gone.
-            try { harmony?.UnpatchSelf(); } catch (Exception error) { log?.Warning("Solstice unpatch: " + error.GetType().Name); }
+            try { harmony?.UnpatchAll(Guid); } catch (Exception error) { log?.Warning("Solstice unpatch: " + error.GetType().Name); }
             harmony = null;
             try { SeasonHeatHud.Shutdown(); } catch (Exception error) { log?.Warning("Solstice heat meter stop: " + error.GetType().Name); }
             try { SeasonStatus.Shutdown(); } catch (Exception error) { log?.Warning("Solstice status stop: " + error.GetType().Name); }

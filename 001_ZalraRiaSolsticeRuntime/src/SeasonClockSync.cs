@@ -90,7 +90,7 @@ namespace ZalraRia.Solstice.Runtime
             if (!SeasonClockText.TryParse(text!, out SeasonClock stored, out ClockParse status))
             {
                 // A newer build's clock is recognized and left alone; damage is reported instead.
-                if (status == ClockParse.NewerVersion)
+                if (status == ClockParse.Newer)
                 {
                     if (!warnedNewer) { warnedNewer = true; log?.Warning("Season clock mw.solstice.clock is a newer version. Solstice leaves it unread and does not overwrite it."); }
                     available = false; current = null; return !Same(before, Current);

@@ -91,8 +91,8 @@ public static class SeasonCrops
                 // Returning false skips the game's own respawn while the crop is frozen, survived
                 // or auto-harvested. Every other outcome, or an exception, lets the game run it.
                 return !TryDecide(__instance, out CropWinterDecision decision, out ZNetView _, out bool _) ||
-                    (decision.Action != CropWinterAction.Froze && decision.Action != CropWinterAction.Frozen &&
-                    decision.Action != CropWinterAction.Survived && decision.Action != CropWinterAction.Harvested);
+                    (decision.Action != CropWinterAction.BeginFreeze && decision.Action != CropWinterAction.StayFreezing &&
+                    decision.Action != CropWinterAction.Survive && decision.Action != CropWinterAction.Perish);
             }
             catch (Exception exception)
             {
@@ -233,7 +233,7 @@ public static class SeasonCrops
         decision = default;
         owner = false;
         view = pickable.m_nview;
-        Calendar.SeasonClock? clock = SolsticeSeasons.Clock;
+        SeasonClock? clock = SolsticeSeasons.Clock;
         SeasonEffects? effects = SolsticeSeasons.Effects;
         if (!clock.HasValue || effects is null || view == null || !view.IsValid() || view.GetZDO() is null)
         {
@@ -267,10 +267,10 @@ public static class SeasonCrops
     private static void Apply(Pickable pickable, ZNetView view, CropWinterDecision decision)
     {
         ZDO zdo = view.GetZDO()!;
-        Calendar.SeasonClock? clock = SolsticeSeasons.Clock;
+        SeasonClock? clock = SolsticeSeasons.Clock;
         switch (decision.Action)
         {
-            case CropWinterAction.Froze:
+            case CropWinterAction.BeginFreeze:
                 // A crop still counting down keeps its time rather than recounting from zero.
                 if (zdo.GetLong(RealFreezeKey, 0L) == 0L)
                 {
@@ -282,7 +282,7 @@ public static class SeasonCrops
                 zdo.Set(WindowKey, FreezeMilliseconds());
                 zdo.Set(FreezeKey, 0L);
                 break;
-            case CropWinterAction.Thawed:
+            case CropWinterAction.ClearFreeze:
                 if (zdo.GetLong(RealFreezeKey, 0L) != 0L)
                 {
                     zdo.Set(RealFreezeKey, 0L);
@@ -294,7 +294,7 @@ public static class SeasonCrops
                 }
 
                 break;
-            case CropWinterAction.Survived:
+            case CropWinterAction.Survive:
                 if (clock.HasValue)
                 {
                     zdo.Set(SurvivedKey, clock.Value.WorldDay);
@@ -303,7 +303,7 @@ public static class SeasonCrops
                 zdo.Set(RealFreezeKey, 0L);
                 zdo.Set(FreezeKey, 0L);
                 break;
-            case CropWinterAction.Harvested:
+            case CropWinterAction.Perish:
                 Harvest(pickable, view);
                 zdo.Set(RealFreezeKey, 0L);
                 zdo.Set(FreezeKey, 0L);
@@ -467,11 +467,11 @@ public static class SeasonCrops
     {
         return decision.Hover switch
         {
-            CropHover.Hardy => SolsticeText.Text("plant_frost_resistant"),
-            CropHover.Shielded => SolsticeText.Text("plant_heat_protected"),
+            CropHover.FrostResistant => SolsticeText.Text("plant_frost_resistant"),
+            CropHover.HeatProtected => SolsticeText.Text("plant_heat_protected"),
             CropHover.Survived => SolsticeText.Text("plant_survived_winter"),
             CropHover.Freezing => SolsticeText.Format("plant_freezing", decision.HoverSeconds),
-            CropHover.Kill => SolsticeText.Text("plant_will_perish"),
+            CropHover.WillPerish => SolsticeText.Text("plant_will_perish"),
             CropHover.Exposed => SolsticeText.Text("plant_exposed"),
             _ => "",
         };

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Solstice.Integration;
 using ZalraRia.Solstice.Weather;
 using HarmonyLib;
@@ -16,19 +16,19 @@ namespace ZalraRia.Solstice.Runtime
     {
         private const int UpdateAttempts = 120;
         private const float Tint = 0.35f;
-        private static MeadworksLog log;
+        private static CyribexLog log;
         private static int attempts;
         private static EnvMan observed;
         private static int environmentCount = -1;
         private static readonly List<EnvSetup> Owned = new List<EnvSetup>();
         private static readonly HashSet<string> Warned = new HashSet<string>(StringComparer.Ordinal);
 
-        public static void Initialize(MeadworksLog logger) { log = logger; }
+        public static void Initialize(CyribexLog logger) { log = logger; }
 
         public static void Ensure(EnvMan envMan, bool countUpdate)
         {
             if (envMan == null) return;
-            if (!SolsticeModules.Active(SolsticeModule.Weather) || Plugin.Settings == null
+            if (!SolsticeModules.Active(SolsticeModule.Seasons) || Plugin.Settings == null
                 || !Plugin.Settings.Get<bool>(Config.SolsticeSettings.General.Enabled))
             {
                 Restore(envMan);
@@ -84,10 +84,10 @@ namespace ZalraRia.Solstice.Runtime
                 clone.m_fogColorNight = Color.Lerp(clone.m_fogColorNight, season, Tint);
                 clone.m_sunColorNight = Color.Lerp(clone.m_sunColorNight, season, Tint);
                 // Headless instances skip the daytime dimming.
-                if (MeadworksHeadless.AllowsUi) DimLowlandClear(clone, variant.Name);
+                if (CyribexHeadless.AllowsUi) DimLowlandClear(clone, variant.Name);
                 envMan.AppendEnvironment(clone);
                 Owned.Add(clone);
-                SeasonFrame.Mark(SeasonFrameSystem.EnvironmentAdditions);
+                SeasonFrame.Mark(SeasonFrameSystem.EnvironmentVariants);
             }
 
             // Re-read after appending, so the clones this call added do not count as a count
@@ -131,7 +131,7 @@ namespace ZalraRia.Solstice.Runtime
                     foreach (EnvSetup clone in Owned)
                         if (envMan.m_environments.Remove(clone)) changed = true;
             }
-            if (changed) SeasonFrame.Mark(SeasonFrameSystem.EnvironmentAdditions);
+            if (changed) SeasonFrame.Mark(SeasonFrameSystem.EnvironmentVariants);
             // Bookkeeping is reset even when the manager is null, so a later Ensure starts from
             // scratch.
             Owned.Clear();

@@ -54,12 +54,12 @@ internal static class SeasonHover
 
         // Plants follow the growth multiplier, and beehives follow the production multiplier.
         SeasonPaceKind kind = SeasonPace.Kind(plants ? effects.PlantsGrowthMultiplier : effects.BeehiveProductionMultiplier);
-        if (kind == SeasonPaceKind.None)
+        if (kind == SeasonPaceKind.Full)
         {
             return "";
         }
 
-        bool stopped = kind == SeasonPaceKind.Stopped;
+        bool stopped = kind == SeasonPaceKind.Paused;
         bool seasonHeld = SolsticeSeasons.Held is not null;
         SeasonView view = SolsticeSeasons.View;
         return SeasonPace.FormatHover(

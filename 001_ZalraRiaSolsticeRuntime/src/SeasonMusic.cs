@@ -42,7 +42,7 @@ namespace ZalraRia.Solstice.Runtime
             var stamp = SeasonFrame.Stamp();
             cachedSeason = int.MinValue;
             if (!Wanted()) Release();
-            SeasonFrame.Add(SeasonFrameSystem.Music, stamp);
+            SeasonFrame.Add(SeasonFrameSystem.MusicInvalidate, stamp);
         }
 
         public static void Shutdown()

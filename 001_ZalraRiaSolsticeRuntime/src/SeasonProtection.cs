@@ -33,7 +33,7 @@ public static class SeasonProtection
         if (!inside) Terrain(position, out ashlandsOrDeepNorth, out highMountain);
         // The shield is checked last and only when no cheaper rule already applies.
         bool shielded = !inside && !ashlandsOrDeepNorth && !highMountain && IsShielded(position);
-        return SolsticeSeasons.Protection.Decide(new PositionFacts(inside, ashlandsOrDeepNorth, highMountain, shielded), season.Value) != PlantProtection.Unprotected;
+        return SolsticeSeasons.Protection.Decide(new PositionFacts(inside, ashlandsOrDeepNorth, highMountain, shielded), season.Value) != PositionProtection.None;
     }
 
     /// <summary>Whether the position lies inside a heat area, for the crops that heat protects.</summary>

@@ -150,9 +150,9 @@ public static class SeasonStatus
 
         Sprite mark = SeasonMarks.For(season.Value);
         // Autumn falls back to its fixed mark when the per-season lookup returns nothing.
-        if (mark == null && season == Season.Autumn)
+        if (mark == null && season == Season.Fall)
         {
-            mark = SeasonMarks.Mark(Season.Autumn);
+            mark = SeasonMarks.Mark(Season.Fall);
         }
 
         if (mark != null)

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Solstice.Calendar;
 using ZalraRia.Solstice.Config;
 using ZalraRia.Solstice.Effects;
@@ -27,7 +27,7 @@ public static class SeasonVisuals
     /// </summary>
     private const int WaterMask = 1 << 4 | 1 << 5 | 1 << 6 | 1 << 7 | 1 << 8;
 
-    private static MeadworksLog? log;
+    private static CyribexLog? log;
     private static readonly Dictionary<int, Kept> cache = new();
 
     // Seen this pass. A cached key not seen again is restored and dropped.
@@ -113,10 +113,10 @@ public static class SeasonVisuals
     private static RawImage? smallImage;
     private static RawImage? largeImage;
 
-    public static void Initialize(MeadworksLog logger)
+    public static void Initialize(CyribexLog logger)
     {
         log = logger;
-        if (!MeadworksHeadless.AllowsUi)
+        if (!CyribexHeadless.AllowsUi)
         {
             return;
         }
@@ -140,7 +140,7 @@ public static class SeasonVisuals
     public static void Tick()
     {
         // Leaving the world, or running without UI, puts every colour back.
-        if (!MeadworksHeadless.AllowsUi || Player.m_localPlayer == null)
+        if (!CyribexHeadless.AllowsUi || Player.m_localPlayer == null)
         {
             if (applied)
             {
@@ -287,7 +287,7 @@ public static class SeasonVisuals
 
     private static void Apply(Season season, float cover, bool frozen, bool world, bool snow, bool water)
     {
-        SeasonFrame.Mark(SeasonFrameSystem.Season);
+        SeasonFrame.Mark(SeasonFrameSystem.VisualsRepaint);
         int grass = 0;
         int leafCount = 0;
         int terrain = 0;
@@ -340,19 +340,19 @@ public static class SeasonVisuals
                     Target = target,
                     Color = (target & (VisualTarget)ColorMask) == 0 ? default : material.GetColor(colorId),
                     Snow = (target & VisualTarget.Snow) == 0 ? 0f : material.GetFloat(snowId),
-                    Shallow = (target & VisualTarget.Shallow) == 0 ? default : material.GetColor(shallowId),
-                    Top = (target & VisualTarget.Top) == 0 ? default : material.GetColor(topId),
-                    Foam = (target & VisualTarget.Foam) == 0 ? default : material.GetColor(foamId),
-                    Ripple = (target & VisualTarget.Ripple) == 0 ? 0f : material.GetFloat(rippleId)
+                    Shallow = (target & VisualTarget.ShallowWater) == 0 ? default : material.GetColor(shallowId),
+                    Top = (target & VisualTarget.WaterTop) == 0 ? default : material.GetColor(topId),
+                    Foam = (target & VisualTarget.WaterFoam) == 0 ? default : material.GetColor(foamId),
+                    Ripple = (target & VisualTarget.WaterRipple) == 0 ? 0f : material.GetFloat(rippleId)
                 };
                 cache[id] = kept;
             }
 
             seen.Add(id);
             Paint(in kept, season, cover, frozen, world, snow, water);
-            if ((kept.Target & VisualTarget.World) != 0) grass++;
+            if ((kept.Target & VisualTarget.Grass) != 0) grass++;
             if ((kept.Target & VisualTarget.Leaf) != 0) leafCount++;
-            if ((kept.Target & VisualTarget.Ground) != 0) terrain++;
+            if ((kept.Target & VisualTarget.Terrain) != 0) terrain++;
             if ((kept.Target & VisualTarget.Snow) != 0) snowCount++;
             if ((kept.Target & (VisualTarget)WaterMask) != 0) waterCount++;
         }
@@ -432,8 +432,8 @@ public static class SeasonVisuals
         if ((target & (VisualTarget)WorldColor) != 0)
         {
             TintChannel channel = (target & VisualTarget.Leaf) != 0 ? TintChannel.Leaf
-                : (target & VisualTarget.Ground) != 0 ? TintChannel.Ground
-                : TintChannel.World;
+                : (target & VisualTarget.Terrain) != 0 ? TintChannel.Terrain
+                : TintChannel.Grass;
 
             // While snow lies, the colour stays the game's.
             Color color = world && !(snow && cover > 0f) ? Tint(kept.Color, channel, season, false) : kept.Color;
@@ -446,22 +446,22 @@ public static class SeasonVisuals
             material.SetFloat(snowId, snow ? SeasonTint.SnowApply(kept.Snow, cover) : kept.Snow);
         }
 
-        if ((target & VisualTarget.Shallow) != 0)
+        if ((target & VisualTarget.ShallowWater) != 0)
         {
-            material.SetColor(shallowId, water ? Tint(kept.Shallow, TintChannel.Shallow, season, frozen) : kept.Shallow);
+            material.SetColor(shallowId, water ? Tint(kept.Shallow, TintChannel.ShallowWater, season, frozen) : kept.Shallow);
         }
 
-        if ((target & VisualTarget.Top) != 0)
+        if ((target & VisualTarget.WaterTop) != 0)
         {
             material.SetColor(topId, water ? Ice(kept.Top, frozen, 0.34f) : kept.Top);
         }
 
-        if ((target & VisualTarget.Foam) != 0)
+        if ((target & VisualTarget.WaterFoam) != 0)
         {
             material.SetColor(foamId, water ? Ice(kept.Foam, frozen, 0.3f) : kept.Foam);
         }
 
-        if ((target & VisualTarget.Ripple) != 0)
+        if ((target & VisualTarget.WaterRipple) != 0)
         {
             material.SetFloat(rippleId, water ? SeasonTint.CalmRipple(kept.Ripple, frozen) : kept.Ripple);
         }
@@ -528,10 +528,10 @@ public static class SeasonVisuals
         }
 
         // The tint always starts from the stored original, so repeated calls give the same colour.
-        image.color = on ? Tint(original, TintChannel.Minimap, season, false) : original;
+        image.color = on ? Tint(original, TintChannel.Map, season, false) : original;
         if (on)
         {
-            SeasonFrame.Mark(SeasonFrameSystem.Map);
+            SeasonFrame.Mark(SeasonFrameSystem.MinimapTint);
         }
     }
 
@@ -552,7 +552,7 @@ public static class SeasonVisuals
 
         if (changed)
         {
-            SeasonFrame.Mark(SeasonFrameSystem.Map);
+            SeasonFrame.Mark(SeasonFrameSystem.MinimapTint);
         }
 
         // Clearing the stored flags makes the next ApplyMap read fresh originals.
@@ -572,7 +572,7 @@ public static class SeasonVisuals
         if (cache.Count > 0)
         {
             // The frame is marked only when there was something to put back.
-            SeasonFrame.Mark(SeasonFrameSystem.Season);
+            SeasonFrame.Mark(SeasonFrameSystem.VisualsRepaint);
         }
 
         foreach (KeyValuePair<int, Kept> pair in cache)

@@ -7,7 +7,7 @@ namespace ZalraRia.Solstice.Runtime
     using System.Reflection;
     using System.Threading;
     using System.Threading.Tasks;
-    using ZalraRia.Meadworks.Crucible;
+    using ZalraRia.Cyribex.Crucible;
     using ZalraRia.Solstice.Calendar;
     using ZalraRia.Solstice.Config;
     using ZalraRia.Solstice.Effects;
@@ -21,7 +21,7 @@ namespace ZalraRia.Solstice.Runtime
     /// bakes, clutter thinning and chunk repaints nearest the player first. All of it is undone
     /// when cover returns to zero. Everything except FinishJob runs on the main thread.
     /// </summary>
-    public static class SeasonWinterLook
+    public static partial class SeasonWinterLook
     {
         private const int FrostEdge = 512;
 
@@ -52,7 +52,7 @@ namespace ZalraRia.Solstice.Runtime
         private static readonly object gate = new object();
         private static Material[] scanMaterials;
         private static int scanIndex;
-        private static MeadworksLog log;
+        private static CyribexLog log;
         private static MethodInfo rebuild;
         private static BakeJob active;
         private static int mainTexId;
@@ -103,7 +103,7 @@ namespace ZalraRia.Solstice.Runtime
 
         public static float Cover { get; private set; }
 
-        public static void Initialize(MeadworksLog logger)
+        public static void Initialize(CyribexLog logger)
         {
             log = logger;
             mainTexId = Shader.PropertyToID("_MainTex");
@@ -124,7 +124,7 @@ namespace ZalraRia.Solstice.Runtime
         {
             // With no UI or no local player, everything is restored now, because no later Tick
             // would pump the work.
-            if (!MeadworksHeadless.AllowsUi || Player.m_localPlayer == null)
+            if (!CyribexHeadless.AllowsUi || Player.m_localPlayer == null)
             {
                 ClearActive(true);
                 return;
@@ -494,7 +494,7 @@ namespace ZalraRia.Solstice.Runtime
             bool reusedFrost = main != null && IsFrost(main);
             string textureName = main != null && !reusedFrost ? main.name : null;
             bool leaves = false;
-            if (!SeasonVisualSelection.FrostTexture(shader.name, material.name, textureName, ref leaves))
+            if (!SeasonVisualSelection.FrostTexture(shader.name, material.name, textureName, out leaves))
             {
                 return;
             }
@@ -1207,7 +1207,7 @@ namespace ZalraRia.Solstice.Runtime
 
         private static void Rebuild(Heightmap map)
         {
-            if (map == null || !MeadworksHeadless.AllowsUi)
+            if (map == null || !CyribexHeadless.AllowsUi)
             {
                 return;
             }
@@ -1256,7 +1256,7 @@ namespace ZalraRia.Solstice.Runtime
             /// </summary>
             private static void Prefix(ref bool __state)
             {
-                __state = MeadworksHeadless.AllowsUi;
+                __state = CyribexHeadless.AllowsUi;
                 if (__state)
                 {
                     depth++;
@@ -1279,7 +1279,7 @@ namespace ZalraRia.Solstice.Runtime
             // callers of GetBiomeColor get untouched colours. Cover is read at call time.
             private static void Postfix(Heightmap.Biome biome, ref Color32 __result)
             {
-                if (depth <= 0 || Cover <= 0f || !MeadworksHeadless.AllowsUi)
+                if (depth <= 0 || Cover <= 0f || !CyribexHeadless.AllowsUi)
                 {
                     return;
                 }

@@ -41,7 +41,7 @@ namespace ZalraRia.Solstice.Runtime
             var view = SolsticeSeasons.View;
             // Missing settings or an inactive calendar module is reported before waiting, since
             // the view would never become available then.
-            if (Plugin.Settings == null || !SolsticeModules.Active(SolsticeModule.Calendar))
+            if (Plugin.Settings == null || !SolsticeModules.Active(SolsticeModule.Seasons))
             {
                 yield return SolsticeText.Text("cmd_inactive");
                 yield break;

@@ -80,12 +80,12 @@ namespace ZalraRia.Solstice.Runtime
         }
 
         /// <summary>
-        /// Only Intense cheats map to Extreme; every other category falls back to the enum's
+        /// Only World cheats map to Extreme; every other category falls back to the enum's
         /// default value.
         /// </summary>
         public static MischiefCategory CategoryOf(SolsticeSetting cheat)
         {
-            return SolsticeSettings.CategoryOf(cheat) == CheatCategory.Intense
+            return SolsticeSettings.CategoryOf(cheat) == CheatCategory.World
                 ? MischiefCategory.Extreme
                 : default(MischiefCategory);
         }

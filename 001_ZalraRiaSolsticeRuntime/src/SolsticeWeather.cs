@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZalraRia.Meadworks.Contracts;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Contracts;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Solstice.Calendar;
 using ZalraRia.Solstice.Config;
 using ZalraRia.Solstice.Integration;
@@ -20,7 +20,7 @@ namespace ZalraRia.Solstice.Runtime
         private const float LookInterval = 5f;
         private static readonly EnvironmentRefresh Refresh = new EnvironmentRefresh();
         private static readonly HashSet<string> Reported = new HashSet<string>(StringComparer.Ordinal);
-        private static MeadworksLog log;
+        private static CyribexLog log;
         private static Func<Tuple<int, int, float, int, bool, int>> provider;
         private static float nextLook;
         private static SeasonEnvironmentRules rules;
@@ -32,7 +32,7 @@ namespace ZalraRia.Solstice.Runtime
         /// <summary>Whether a refresh is waiting.</summary>
         public static bool RefreshPending => Refresh.Pending;
 
-        public static void Initialize(MeadworksLog logger) { log = logger; }
+        public static void Initialize(CyribexLog logger) { log = logger; }
 
         public static void RequestRefresh() => Refresh.Request(Time.unscaledTimeAsDouble);
 
@@ -74,7 +74,7 @@ namespace ZalraRia.Solstice.Runtime
             nextLook = Time.unscaledTime + LookInterval;
             try
             {
-                ZalraRia.Meadworks.Crucible.Plugin.Services.Capabilities.TryResolve(
+                ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve(
                     "meadworks.weather.events", WeatherEventsContract.ContractVersion, out provider);
             }
             catch (Exception) { provider = null; }
@@ -140,7 +140,7 @@ namespace ZalraRia.Solstice.Runtime
                             m_env = __instance.GetEnv(weight.Name)
                         });
                     __result = result;
-                    SeasonFrame.Add(SeasonFrameSystem.WeatherSelection, stamp);
+                    SeasonFrame.Add(SeasonFrameSystem.WeatherListSwap, stamp);
                 }
                 catch (Exception error)
                 {
