@@ -80,6 +80,7 @@ public sealed class EnvMan : MonoBehaviour
     /// <summary>Each frame: a forced environment wins; otherwise a new period rolls the local biome's list.</summary>
     public void UpdateEnvironment(Heightmap.Biome biome)
     {
+        if (ZNet.instance == null) return;
         string forced = !string.IsNullOrEmpty(m_debugEnv) ? m_debugEnv : m_forceEnv;
         if (!string.IsNullOrEmpty(forced))
         {

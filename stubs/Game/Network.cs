@@ -38,6 +38,8 @@ public sealed class ZNet : MonoBehaviour
     public bool m_isServer = true;
     public double m_netTime;
 
+    private void OnDestroy() => instance = null;
+
     public long GetWorldUID() => World != null ? World.m_uid : 0L;
     public bool IsServer() => m_isServer;
     public double GetTimeSeconds() => m_netTime;

@@ -43,6 +43,7 @@ public sealed partial class GameHost
         Directory.CreateDirectory(ConfigFolder);
         Paths.ConfigPath = ConfigFolder;
         Chainloader.PluginInfos.Clear();
+        global::Console.m_commands.Clear();
         CyribexLog.Level = options.Trace ? LogSeverity.Trace : LogSeverity.Info;
         if (options.Crucible)
         {
@@ -165,23 +166,30 @@ public sealed partial class GameHost
         commands["time"] = _ => "Time " + Clock();
         commands["set"] = a =>
         {
-            ConfigEntryBase entry = Entry(a[0]);
-            entry.SetSerializedValue(string.Join(" ", a.Skip(1)));
+            string[] parts = string.Join(" ", a).Split('=', 2);
+            ConfigEntryBase entry = Entry(parts[0].Trim());
+            entry.SetSerializedValue(parts.Length > 1 ? parts[1].Trim() : "");
             Frame(0.1f);
             return entry.Definition + " = " + entry.GetSerializedValue();
         };
-        commands["get"] = a => { ConfigEntryBase entry = Entry(a[0]); return entry.Definition + " = " + entry.GetSerializedValue(); };
+        commands["get"] = a => { ConfigEntryBase entry = Entry(string.Join(" ", a)); return entry.Definition + " = " + entry.GetSerializedValue(); };
         commands["cfg"] = a =>
         {
             string pattern = string.Join(" ", a);
             return string.Join("\n", File.ReadAllLines(Solstice.Config.ConfigFilePath).Where(l => !l.StartsWith("#") && l.Contains(pattern, StringComparison.OrdinalIgnoreCase)));
         };
         commands["keys"] = _ => string.Join("\n", ZoneSystem.instance.m_globalKeys.Select(k => k.Key + " = " + k.Value));
+        commands["disconnect"] = _ =>
+        {
+            UnityEngine.Object.Destroy(ZNet.instance.gameObject);
+            return "The network session is gone; the rest of the world stays.";
+        };
         commands["cap"] = a => Capability(a.Length > 0 ? a[0] : "");
     }
 
     private static string Clock()
     {
+        if (ZNet.instance == null) return "unknown: no network session";
         double now = ZNet.instance.GetTimeSeconds();
         return now.ToString("0", CultureInfo.InvariantCulture) + " s, world day " + EnvMan.instance.GetCurrentDay();
     }

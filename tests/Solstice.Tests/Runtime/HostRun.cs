@@ -12,6 +12,7 @@ public sealed class HostRun : IDisposable
 {
     private readonly StringWriter output = new();
     private readonly TextWriter original = System.Console.Out;
+    private bool stopped;
 
     public HostRun(string data = null, params string[] args)
     {
@@ -41,13 +42,14 @@ public sealed class HostRun : IDisposable
     public string Stop()
     {
         int start = output.GetStringBuilder().Length;
-        Host.Stop();
-        System.Console.SetOut(original);
+        stopped = true;
+        try { Host.Stop(); }
+        finally { System.Console.SetOut(original); }
         return output.ToString().Substring(start);
     }
 
     public void Dispose()
     {
-        if (System.Console.Out == output) Stop();
+        if (!stopped) Stop();
     }
 }
