@@ -251,9 +251,10 @@ public sealed class MusicMan : MonoBehaviour
         return m_music.Find(m => m.m_name == name);
     }
 
-    /// <summary>Each frame: the environment's music plays when nothing else does.</summary>
+    /// <summary>Each frame: the environment's music plays, following the environment.</summary>
     public void UpdateMusic()
     {
-        if (playing == null) playing = GetEnvironmentMusic();
+        NamedMusic wanted = GetEnvironmentMusic();
+        if (wanted != null && (playing == null || playing.m_name != wanted.m_name)) playing = wanted;
     }
 }

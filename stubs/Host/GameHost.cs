@@ -31,6 +31,7 @@ public sealed partial class GameHost
     {
         this.options = options;
         AddCommands();
+        AddWeatherCommands();
     }
 
     public SolsticePlugin Solstice { get; private set; }
