@@ -32,6 +32,7 @@ public sealed partial class GameHost
         this.options = options;
         AddCommands();
         AddWeatherCommands();
+        AddFarmCommands();
     }
 
     public SolsticePlugin Solstice { get; private set; }

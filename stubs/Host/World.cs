@@ -79,12 +79,20 @@ public sealed partial class GameHost
         global::Console.instance = Make<global::Console>("_Console");
         MessageHud.instance = Make<MessageHud>("_MessageHud");
         ObjectDB.instance = Make<ObjectDB>("_ObjectDB");
+        foreach (string name in new[] { "Rested", "Cold", "Freezing" })
+        {
+            StatusEffect effect = name == "Rested" ? ScriptableObject.CreateInstance<SE_Rested>() : ScriptableObject.CreateInstance<StatusEffect>();
+            effect.name = effect.m_name = name;
+            effect.m_icon = Sprite.Create(new Texture2D(32, 32, TextureFormat.RGBA32, false) { name = name + "Icon" }, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 32f);
+            ObjectDB.instance.m_StatusEffects.Add(effect);
+        }
         // The scene wakes last, as the game's does, once its managers are there.
         ZNetScene.instance = Make<ZNetScene>("_ZNetScene");
 
         var player = Keep(new GameObject("Player", typeof(ZNetView)));
         player.transform.position = new Vector3(0f, 30f, 0f);
         Player.m_localPlayer = player.AddComponent<Player>();
+        BuildFarm();
         Print("World " + ZNet.World.m_name + " (" + (options.Client ? "client of a " + server + " server" : "host") + "), world day " + env.GetCurrentDay() + ".");
     }
 
@@ -109,8 +117,9 @@ public sealed partial class GameHost
     }
 
     /// <summary>The game's own work in a frame: weather, music, the player's effects and food.</summary>
-    private static void GameUpdate(float seconds)
+    private void GameUpdate(float seconds)
     {
+        FarmUpdate(seconds);
         Player player = Player.m_localPlayer;
         if (EnvMan.instance != null) EnvMan.instance.UpdateEnvironment(player != null ? player.GetCurrentBiome() : Heightmap.Biome.Meadows);
         if (MusicMan.instance != null) MusicMan.instance.UpdateMusic();
