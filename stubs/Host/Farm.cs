@@ -32,6 +32,8 @@ public sealed partial class GameHost
     private T Piece<T>(string key, string name, params Type[] more) where T : Component
     {
         var node = Keep(new GameObject(name, new[] { typeof(ZNetView) }.Concat(more).ToArray()));
+        // Each piece keeps the same object id in every run of the world.
+        node.GetComponent<ZNetView>().m_zdo.m_uid = new ZDOID(1L, (uint)farm.Count + 1u);
         node.transform.position = Places["open"];
         T component = node.AddComponent<T>();
         farm[key] = component;

@@ -33,6 +33,7 @@ public sealed partial class GameHost
         AddCommands();
         AddWeatherCommands();
         AddFarmCommands();
+        AddLookCommands();
     }
 
     public SolsticePlugin Solstice { get; private set; }
@@ -76,6 +77,8 @@ public sealed partial class GameHost
     /// <summary>One frame: game time moves on, the game updates its objects, then the plug-in's Update and LateUpdate run.</summary>
     public void Frame(float seconds)
     {
+        // A moment of real time per frame, as a game frame has, so background work can finish.
+        System.Threading.Thread.Sleep(2);
         Time.Advance(seconds);
         if (ZNet.instance != null) ZNet.instance.m_netTime += seconds;
         GameUpdate(seconds);

@@ -43,6 +43,12 @@ public sealed partial class GameHost
     {
         foreach (GameObject node in built) Object.Destroy(node);
         built.Clear();
+        foreach (Material material in materials)
+        {
+            Object.Destroy(material.GetTexture(Id("_MainTex")));
+            Object.Destroy(material);
+        }
+        materials.Clear();
         Player.m_localPlayer = null;
     }
 
@@ -93,6 +99,7 @@ public sealed partial class GameHost
         player.transform.position = new Vector3(0f, 30f, 0f);
         Player.m_localPlayer = player.AddComponent<Player>();
         BuildFarm();
+        BuildLooks();
         Print("World " + ZNet.World.m_name + " (" + (options.Client ? "client of a " + server + " server" : "host") + "), world day " + env.GetCurrentDay() + ".");
     }
 

@@ -15,6 +15,7 @@ public class FarmJobTests
     public void ControlledCropFreezesThenPerishesWithItsHarvest()
     {
         using var run = Winter();
+        run.Run("set Protection.Winter Harvest Chance = 0");
         Assert.Contains("| Freezing: 11", run.Run("farm crop"));
         Assert.Contains("Frost resistant: survives the winter", run.Run("farm hardy"));
         run.Run("wait 125");

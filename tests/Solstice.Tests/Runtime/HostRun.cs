@@ -14,6 +14,9 @@ public sealed class HostRun : IDisposable
     private readonly TextWriter original = System.Console.Out;
     private bool stopped;
 
+    // The frost bakes run on pool threads; enough of them are ready so a bake is not kept waiting.
+    static HostRun() => System.Threading.ThreadPool.SetMinThreads(16, 16);
+
     public HostRun(string data = null, params string[] args)
     {
         Data = data ?? Path.Combine(Path.GetTempPath(), "solstice-host-" + Guid.NewGuid().ToString("N"));
