@@ -112,12 +112,16 @@ namespace ZalraRia.Cyribex.Crucible.UI
             root.SetParent(parent, false);
             root.anchoredPosition = position;
             root.sizeDelta = size;
+            var fill = new GameObject("Fill", typeof(RectTransform), typeof(Image));
+            fill.transform.SetParent(root, false);
+            fill.GetComponent<Image>().fillAmount = 0f;
             return new KitMeter(root, KitCanvas.Text(root, "Label", "", 14f, Color.white, TextAlignmentOptions.Center, false));
         }
 
         public void Set(float value, float maximum, string label, string tooltip)
         {
             Fraction = maximum > 0f ? Mathf.Clamp01(value / maximum) : 0f;
+            if (Root != null && Root.Find("Fill") is Transform fill) fill.GetComponent<Image>().fillAmount = Fraction;
             if (Label != null) Label.text = label ?? "";
             Tooltip = tooltip;
         }
@@ -186,7 +190,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
 
     public static class KitHudOccupancy
     {
-        /// <summary>A box of the rect in the root's space: shown, left, top, width, height.</summary>
+        /// <summary>A box of the rect in the root's space (top-left origin, y down): shown, left, top, width, height.</summary>
         public static Tuple<bool, float, float, float, float> Measure(RectTransform root, RectTransform rect)
         {
             var hidden = Tuple.Create(false, 0f, 0f, 0f, 0f);
@@ -198,7 +202,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
                 if (at is RectTransform step) { left += step.anchoredPosition.x; top -= step.anchoredPosition.y; }
                 at = at.parent;
             }
-            if (at == null && rect != root) return hidden;
+            // A rect on another canvas is measured in screen space, where both canvases start.
             Vector2 size = rect.sizeDelta;
             return size.x > 0f && size.y > 0f ? Tuple.Create(true, left, top, size.x, size.y) : hidden;
         }

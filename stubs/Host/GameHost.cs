@@ -34,6 +34,7 @@ public sealed partial class GameHost
         AddWeatherCommands();
         AddFarmCommands();
         AddLookCommands();
+        AddHudCommands();
     }
 
     public SolsticePlugin Solstice { get; private set; }

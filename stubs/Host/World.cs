@@ -100,6 +100,8 @@ public sealed partial class GameHost
         Player.m_localPlayer = player.AddComponent<Player>();
         BuildFarm();
         BuildLooks();
+        BuildClothes();
+        BuildHudParts((RectTransform)Hud.instance.m_rootObject.transform);
         Print("World " + ZNet.World.m_name + " (" + (options.Client ? "client of a " + server + " server" : "host") + "), world day " + env.GetCurrentDay() + ".");
     }
 
@@ -108,9 +110,11 @@ public sealed partial class GameHost
 
     private void BuildHud()
     {
+        Hud.m_userHidden = Minimap.m_open = InventoryGui.m_visible = Menu.m_visible = false;
         var hud = Keep(new GameObject("Hud"));
         var root = Keep(new GameObject("hudroot", typeof(RectTransform)));
         ((RectTransform)root.transform).sizeDelta = new Vector2(1920f, 1080f);
+        root.transform.SetParent(hud.transform, false);
         var status = new GameObject("StatusEffects", typeof(RectTransform));
         status.transform.SetParent(root.transform, false);
         var hotbar = new GameObject("HotKeyBar", typeof(RectTransform), typeof(HotkeyBar));
@@ -127,6 +131,7 @@ public sealed partial class GameHost
     private void GameUpdate(float seconds)
     {
         FarmUpdate(seconds);
+        HudUpdate();
         Player player = Player.m_localPlayer;
         if (EnvMan.instance != null) EnvMan.instance.UpdateEnvironment(player != null ? player.GetCurrentBiome() : Heightmap.Biome.Meadows);
         if (MusicMan.instance != null) MusicMan.instance.UpdateMusic();

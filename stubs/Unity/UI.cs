@@ -23,6 +23,7 @@ namespace UnityEngine.UI
         public enum Type { Simple, Sliced }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
+        public float fillAmount { get; set; } = 1f;
     }
 
     public class RawImage : Graphic
