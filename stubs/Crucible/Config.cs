@@ -92,7 +92,6 @@ namespace ZalraRia.Cyribex.Crucible
 
         public static void Track(string product, ConfigEntryBase entry, ConfigScope scope, bool adminMayOverride) => tracked[entry] = (product, scope);
         public static void Untrack(ConfigEntryBase entry) => tracked.Remove(entry);
-        public static bool IsTracked(ConfigEntryBase entry) => tracked.ContainsKey(entry);
 
         /// <summary>Whether the option may be used now; a blocked one is reported to the player.</summary>
         public static bool TryUse(string product, string optionId, ConfigScope scope, string label, bool adminMayOverride)

@@ -17,14 +17,10 @@ namespace ZalraRia.Cyribex.Crucible
         {
             Guid = guid;
             Name = name;
-            Version = version;
-            Policy = policy;
         }
 
         public string Guid { get; }
         public string Name { get; }
-        public Version Version { get; }
-        public MultiplayerPolicy Policy { get; }
     }
 
     /// <summary>One provider: the product that offers it, its id, its contract version and the delegate.</summary>
@@ -109,7 +105,6 @@ namespace ZalraRia.Cyribex.Crucible
 
         public CapabilityRegistry Capabilities { get; } = new CapabilityRegistry();
         public StepAsideRegistry StepAside { get; } = new StepAsideRegistry();
-        public IEnumerable<ProductMetadata> Products => products.Values;
 
         public ProductRegistration Register(ProductMetadata metadata)
         {
@@ -194,7 +189,6 @@ namespace ZalraRia.Cyribex.Crucible
         public static CyribexLog For(ManualLogSource source, string name) => new CyribexLog(source ?? new ManualLogSource(name));
 
         public bool IsEnabled(LogSeverity severity) => severity >= Level;
-        public void Trace(string message) { if (IsEnabled(LogSeverity.Trace)) source.LogDebug(message); }
         public void Debug(string message) { if (IsEnabled(LogSeverity.Debug)) source.LogDebug(message); }
         public void Verbose(string message) { if (IsEnabled(LogSeverity.Verbose)) source.LogDebug(message); }
         public void Info(string message) { if (IsEnabled(LogSeverity.Info)) source.LogInfo(message); }

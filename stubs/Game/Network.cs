@@ -60,13 +60,9 @@ public sealed class ZDO
 
     public long GetLong(int hash, long defaultValue = 0L) => values.TryGetValue(hash, out object v) && v is long l ? l : defaultValue;
     public int GetInt(int hash, int defaultValue = 0) => values.TryGetValue(hash, out object v) && v is int i ? i : defaultValue;
-    public float GetFloat(int hash, float defaultValue = 0f) => values.TryGetValue(hash, out object v) && v is float f ? f : defaultValue;
-    public bool GetBool(int hash, bool defaultValue = false) => values.TryGetValue(hash, out object v) && v is bool b ? b : defaultValue;
     public string GetString(int hash, string defaultValue = "") => values.TryGetValue(hash, out object v) && v is string s ? s : defaultValue;
     public void Set(int hash, long value) => values[hash] = value;
     public void Set(int hash, int value, bool okForNotOwner = false) => values[hash] = value;
-    public void Set(int hash, float value) => values[hash] = value;
-    public void Set(int hash, bool value) => values[hash] = value;
     public void Set(int hash, string value) => values[hash] = value;
 }
 

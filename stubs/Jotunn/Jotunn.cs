@@ -1,7 +1,6 @@
 // Stand-in for the Jotunn library: console commands registered into the game's console, and the
 // network compatibility attribute.
 using System;
-using System.Collections.Generic;
 using Jotunn.Entities;
 
 namespace Jotunn.Entities
@@ -18,16 +17,10 @@ namespace Jotunn.Managers
 {
     public sealed class CommandManager
     {
-        private readonly List<ConsoleCommand> commands = new List<ConsoleCommand>();
         public static CommandManager Instance { get; } = new CommandManager();
-        public IReadOnlyList<ConsoleCommand> CustomCommands => commands;
 
-        public void AddConsoleCommand(ConsoleCommand command)
-        {
-            commands.RemoveAll(c => string.Equals(c.Name, command.Name, StringComparison.OrdinalIgnoreCase));
-            commands.Add(command);
-            global::Console.m_commands[command.Name] = command.Run;
-        }
+        /// <summary>Registers the command with the game's console.</summary>
+        public void AddConsoleCommand(ConsoleCommand command) => global::Console.m_commands[command.Name] = command.Run;
     }
 }
 

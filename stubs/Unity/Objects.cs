@@ -243,7 +243,6 @@ namespace UnityEngine
         private static readonly DateTime start = DateTime.UtcNow;
         public static int frameCount { get; private set; }
         public static float time { get; private set; }
-        public static float deltaTime { get; private set; }
         public static float unscaledTime => time;
         public static double unscaledTimeAsDouble => time;
         public static double realtimeSinceStartupAsDouble => time;
@@ -252,7 +251,6 @@ namespace UnityEngine
         public static void Advance(float seconds)
         {
             frameCount++;
-            deltaTime = seconds;
             time += seconds;
         }
     }

@@ -59,17 +59,6 @@ namespace UnityEngine
 
         public void SetPixelData(byte[] data, int mipLevel) => Pixels = (byte[])data.Clone();
 
-        public void SetPixels32(Color32[] colors)
-        {
-            for (int i = 0; i < colors.Length && i * 4 + 3 < Pixels.Length; i++)
-            {
-                Pixels[i * 4] = colors[i].r;
-                Pixels[i * 4 + 1] = colors[i].g;
-                Pixels[i * 4 + 2] = colors[i].b;
-                Pixels[i * 4 + 3] = colors[i].a;
-            }
-        }
-
         public NativeArray<T> GetPixelData<T>(int mipLevel) where T : struct
         {
             if (!isReadable) throw new InvalidOperationException("Texture '" + name + "' is not readable.");
