@@ -36,9 +36,12 @@ public class CoreJobTests
         string data = Path.Combine(Path.GetTempPath(), "solstice-legacy-" + Path.GetRandomFileName());
         Directory.CreateDirectory(Path.Combine(data, "config"));
         File.WriteAllText(Path.Combine(data, "config", "com.zalraria.solstice.cfg"), "[Calendar]\nDays In Spring = 7\n");
+        File.WriteAllText(Path.Combine(data, "config", "com.zalraria.solstice.seasons-import"), "digest");
         using (var run = new HostRun(data))
         {
             Assert.Contains("Settings were carried over from com.zalraria.solstice.cfg; the old file is kept as com.zalraria.solstice.cfg.bak.", run.Output);
+            Assert.Contains("The seasons import marker was carried over from com.zalraria.solstice.seasons-import", run.Output);
+            Assert.Equal("digest", File.ReadAllText(Path.Combine(data, "config", "com.cyribex.solstice.seasons-import")));
             Assert.Contains("day 1 of 7", run.Run("solstice"));
         }
         File.WriteAllText(Path.Combine(data, "config", "com.zalraria.solstice.cfg"), "[Calendar]\nDays In Spring = 9\n");
@@ -98,6 +101,14 @@ public class CoreJobTests
             broken.Run("skip 1");
             Assert.Equal(1, Count(broken.Output, "unreadable world record"));
             Assert.Contains("mw.solstice.clock = garbage", broken.Run("keys"));
+        }
+        string newer = ZalraRia.Cyribex.Crucible.WorldSettingStorage.Encode(20261214, "s2.0.0.10.10.10.10.1.1");
+        File.WriteAllLines(Path.Combine(data, "world.txt"), new[] { "uid\t20261214", "time\t1300", "key\tmw.solstice.clock\t" + newer });
+        using (var later = new HostRun(data))
+        {
+            later.Run("skip 1");
+            Assert.Equal(1, Count(later.Output, "Season clock mw.solstice.clock is a newer version."));
+            Assert.Contains("mw.solstice.clock = " + newer, later.Run("keys"));
         }
     }
 
