@@ -241,16 +241,14 @@ namespace ZalraRia.Cyribex.Contracts
     /// <summary>A weather event as another mod reports it.</summary>
     public readonly struct WeatherEventState
     {
-        public WeatherEventState(bool running, bool localAffected, float secondsLeft)
+        public WeatherEventState(bool running, bool localAffected)
         {
             Running = running;
             LocalAffected = localAffected;
-            SecondsLeft = secondsLeft;
         }
 
         public bool Running { get; }
         public bool LocalAffected { get; }
-        public float SecondsLeft { get; }
     }
 
     /// <summary>
@@ -269,7 +267,7 @@ namespace ZalraRia.Cyribex.Contracts
             try { value = provider(); }
             catch (Exception) { return false; }
             if (value == null || value.Item1 != ContractVersion.Major || value.Item2 < 0 || value.Item2 > 1) return false;
-            state = new WeatherEventState(value.Item2 == 1, value.Item5, value.Item3);
+            state = new WeatherEventState(value.Item2 == 1, value.Item5);
             return true;
         }
     }
