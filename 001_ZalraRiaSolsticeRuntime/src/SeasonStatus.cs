@@ -149,10 +149,10 @@ public static class SeasonStatus
         effect.m_ttl = 0f;
 
         Sprite mark = SeasonMarks.For(season.Value);
-        // Autumn falls back to its fixed mark when the per-season lookup returns nothing.
-        if (mark == null && season == Season.Fall)
+        // Winter falls back to its fixed mark when the per-season lookup returns nothing.
+        if (mark == null && season == Season.Winter)
         {
-            mark = SeasonMarks.Mark(Season.Fall);
+            mark = SeasonMarks.Mark(Season.Winter);
         }
 
         if (mark != null)

@@ -58,8 +58,9 @@ public class HudJobTests
         Assert.Contains("Fishing raised by 2.1, level 12.1.", run.Run("skill Fishing"));
         run.Run("set Climate.Season Status = false", "wait 1");
         Assert.DoesNotContain("SolsticeSeason", run.Run("status"));
-        run.Run("set Climate.Season Status = true", "set Visuals.Season Icons = false", "set Cheats.Season Override = Spring", "wait 1");
-        Assert.Contains("icon RestedIcon", run.Run("status"));
+        run.Run("set Climate.Season Status = true", "set Visuals.Season Icons = false", "wait 1");
+        Assert.Contains("SolsticeSeason \"Winter\" (Day 1 of 10.), icon SolsticeSeasonWinter,", run.Run("status"));
+        Assert.Contains("SolsticeSeason \"Fall\" (Day 1 of 10.), icon RestedIcon,", run.Run("set Cheats.Season Override = Fall", "wait 1", "status"));
     }
 
     [Fact]
