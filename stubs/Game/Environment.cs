@@ -108,10 +108,12 @@ public sealed class EnvMan : MonoBehaviour
     public string GetAmbientMusic() => m_currentEnv?.m_ambientMusic ?? "";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public Vector3 GetWindForce() => new Vector3(1f, 0f, 0f) * GetWindIntensity();
+    public Vector3 GetWindForce() => new Vector3(1f, 0f, 0f) * EnvironmentWind();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public float GetWindIntensity() => m_currentEnv != null ? (m_currentEnv.m_windMin + m_currentEnv.m_windMax) / 2f : 0f;
+    public float GetWindIntensity() => EnvironmentWind();
+
+    private float EnvironmentWind() => m_currentEnv != null ? (m_currentEnv.m_windMin + m_currentEnv.m_windMax) / 2f : 0f;
 
     public bool IsWet() => m_currentEnv != null && m_currentEnv.m_isWet;
     public static bool IsCold() => instance?.m_currentEnv != null && instance.m_currentEnv.m_isCold;

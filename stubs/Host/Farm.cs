@@ -1,3 +1,4 @@
+// Part of the start program: does the game's and the player's part for the farm and player commands.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,3 +1,4 @@
+// Part of the start program: does the loader's part (load, frames) and the game's for the core commands.
 using System;
 using System.Collections;
 using System.Collections.Generic;

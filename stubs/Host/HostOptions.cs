@@ -1,3 +1,4 @@
+// Part of the start program: the options that say what the loader installs and what the game joins.
 using System;
 using System.Collections.Generic;
 

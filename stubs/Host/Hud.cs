@@ -1,3 +1,4 @@
+// Part of the start program: does the game's part for the HUD, clothes, status and scene commands.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,3 +1,4 @@
+// Part of the start program: does the game's part for the materials, map, chunks and clutter commands.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,3 +1,4 @@
+// Part of the start program: does the game's part for the weather, environment and music commands.
 using System;
 using System.Globalization;
 using System.Linq;

@@ -1,3 +1,4 @@
+// Part of the start program: does the game's part: builds the small world and runs its per-frame work.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

@@ -76,7 +76,7 @@ public class FarmJobTests
         Assert.Contains("Stamina used 12,", run.Run("stamina 10"));
         Assert.Contains("Stamina used 10,", run.Run("shelter on", "stamina 10"));
         Assert.Contains("Rested for 315 s.", run.Run("rest"));
-        Assert.Contains("wind 0.27 force 0.243", run.Run("player"));
+        Assert.Contains("wind 0.27 force 0.27", run.Run("player"));
         run.Run("force Rain", "wait 10");
         Assert.Contains("wall at open: health 100", run.Run("farm wall"));
         run.Run("set Cheats.Season Override = Summer", "wait 10");

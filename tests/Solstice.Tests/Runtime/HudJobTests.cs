@@ -76,15 +76,15 @@ public class HudJobTests
     [Fact]
     public void SceneResetsRebuildTheHudPieces()
     {
-        using var run = Summer("equip CapeWolf ArmorWolfChest", "wait 3");
-        var before = run.Run("hud");
-        Assert.Contains("heat meter: shown", before);
+        using var run = Summer("equip CapeWolf ArmorWolfChest", "wait 12");
+        Assert.Contains("heat meter: shown, fill 1,", run.Run("hud"));
         var hud = Hud.instance;
         string rebuilt = run.Run("reenter hud", "hud");
         Assert.NotSame(hud, Hud.instance);
         Assert.Contains("plate: shown", rebuilt);
-        Assert.Contains("heat meter: shown", rebuilt);
-        Assert.Contains("plate: shown", run.Run("reenter world", "hud"));
+        Assert.Contains("heat meter: shown, fill 0,", rebuilt);
+        run.Run("wait 12");
+        Assert.Contains("heat meter: shown, fill 0,", run.Run("reenter world", "hud"));
         string status = run.Run("reenter player", "status");
         Assert.Contains("SolsticeSeason \"Summer\"", status);
         Assert.DoesNotContain("SolsticeOverheat", status);
