@@ -18,7 +18,7 @@ public static class SeasonProtection
     private const int CacheLimit = 15000;
 
     // Biome and height never change, so they are remembered per position. Shield results are kept until the shields change.
-    private static readonly Dictionary<Vector2, bool> IgnoredTerrain = new();
+    private static readonly Dictionary<Vector2, (bool AshlandsOrDeepNorth, bool HighMountain)> IgnoredTerrain = new();
     private static readonly Dictionary<Vector3, bool> ShieldedPlaces = new();
     private static int shieldChangeId;
     private static int shieldGeneratorCache;
@@ -46,7 +46,7 @@ public static class SeasonProtection
         if (WorldGenerator.instance is not { } generator) return;
         Vector2 key = new(position.x, position.z);
         // Keys are exact x/z floats, so only the same position hits the cache.
-        if (IgnoredTerrain.TryGetValue(key, out var known)) { ashlandsOrDeepNorth = known; return; }
+        if (IgnoredTerrain.TryGetValue(key, out var known)) { (ashlandsOrDeepNorth, highMountain) = known; return; }
         // The cache is emptied before inserting once the cap is passed.
         if (IgnoredTerrain.Count > CacheLimit) IgnoredTerrain.Clear();
         switch (generator.GetBiome(position))
@@ -56,10 +56,10 @@ public static class SeasonProtection
                 ashlandsOrDeepNorth = true;
                 break;
             case Heightmap.Biome.Mountain:
-                ashlandsOrDeepNorth = generator.GetBaseHeight(position.x, position.z, false) > 0.45000002f;
+                highMountain = generator.GetBaseHeight(position.x, position.z, false) > 0.45000002f;
                 break;
         }
-        IgnoredTerrain[key] = ashlandsOrDeepNorth;
+        IgnoredTerrain[key] = (ashlandsOrDeepNorth, highMountain);
     }
 
     /// <summary>The game's own shield rule, kept per position until the shields change, and skipped in seasons where shields do not protect.</summary>

@@ -588,6 +588,8 @@ public static class SeasonVisuals
         seen.Clear();
         RestoreMap();
         applied = false;
+        // Nothing is painted now, so the next pass must not match the old stamp.
+        drawn = default;
     }
 
     private static Color Tint(Color original, TintChannel channel, Season season, bool frozen)

@@ -12,6 +12,12 @@ public class LookJobTests
         Assert.Contains("grass_meadows (Custom/Grass): _Color RGBA(0.360, 0.784, 0.258, 1.000)", spring);
         Assert.Contains("terrain (Custom/Heightmap): _Color RGBA(0.582, 0.630, 0.475, 1.000)", spring);
         Assert.Contains("grass_troll (Custom/Creature): _Color RGBA(0.300, 0.500, 0.600, 1.000)", spring);
+        // The player is gone for a while, as between a death and the respawn: the colours go back, then return.
+        Player player = Player.m_localPlayer;
+        Player.m_localPlayer = null;
+        Assert.Contains("grass_meadows (Custom/Grass): _Color RGBA(0.400, 0.700, 0.300, 1.000)", run.Run("wait 1", "materials"));
+        Player.m_localPlayer = player;
+        Assert.Contains("grass_meadows (Custom/Grass): _Color RGBA(0.360, 0.784, 0.258, 1.000)", run.Run("wait 1", "materials"));
         run.Run("skip 35", "wait 10");
         string winter = run.Run("materials");
         Assert.Contains("beech_leaf (Custom/Vegetation): _Color RGBA(0.500, 0.800, 0.400, 1.000), _SnowLevel 0.467", winter);
