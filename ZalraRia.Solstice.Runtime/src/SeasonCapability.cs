@@ -19,7 +19,7 @@ public static class SeasonCapability
         // set by the contract version.
         registration.AddCapability<Func<Tuple<int, int, int, int, int, int>>>(
             "cyribex.seasons.view", SeasonView.ContractVersion, Provide);
-        registration.AddCapability<Func<(int length, int day, int season, int year, int progress, int tomorrow, int change, int revision)>>(
+        registration.AddCapability<Func<(int season, int dayInSeason, int daysInSeason, int dayOfYear, int yearLength, int worldDay, int anchorDay, int revision)>>(
             "cyribex.seasons.clock", SeasonClockView.ContractVersion, Clock);
         registration.AddCapability<Func<string>>("cyribex.seasons.facts", SeasonFacts.ContractVersion, Facts);
         registration.AddCapability<Func<Tuple<bool, float, float, float, float>>>(
@@ -32,7 +32,7 @@ public static class SeasonCapability
 
     private static Tuple<int, int, int, int, int, int> Provide() => SolsticeSeasons.View.ToTuple();
 
-    private static (int length, int day, int season, int year, int progress, int tomorrow, int change, int revision) Clock()
+    private static (int season, int dayInSeason, int daysInSeason, int dayOfYear, int yearLength, int worldDay, int anchorDay, int revision) Clock()
         => SolsticeSeasons.Clock is { } clock ? SeasonClockView.FromClock(clock).ToTuple() : default;
 
     private static string Facts() => SolsticeSeasons.Facts();

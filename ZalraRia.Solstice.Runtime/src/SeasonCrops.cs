@@ -432,17 +432,17 @@ public static class SeasonCrops
                 throw new InvalidOperationException("A winter crop drop plan is invalid.");
             }
 
-            string prefabHash;
+            string prefabName;
             try
             {
-                prefabHash = Encoding.UTF8.GetString(Convert.FromBase64String(parts[index][..split]));
+                prefabName = Encoding.UTF8.GetString(Convert.FromBase64String(parts[index][..split]));
             }
             catch (FormatException)
             {
                 throw new InvalidOperationException("A winter crop drop plan is invalid.");
             }
 
-            GameObject? prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefabHash) : null;
+            GameObject? prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefabName) : null;
             if (prefab == null)
             {
                 // A prefab that can't be found fails the whole plan, so the harvest stops before

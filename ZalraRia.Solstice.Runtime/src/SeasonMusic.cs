@@ -72,8 +72,8 @@ namespace ZalraRia.Solstice.Runtime
             // Seasons outside 0 to 3 cannot be cast to Season safely, so they leave the vanilla
             // choice in place.
             if (!view.Available || view.Season < 0 || view.Season >= 4) return;
-            var eco = EnvMan.instance;
-            var ambient = eco != null ? eco.GetAmbientMusic() : null;
+            var env = EnvMan.instance;
+            var ambient = env != null ? env.GetAmbientMusic() : null;
             if (string.IsNullOrEmpty(ambient) || !string.Equals(result.m_name, ambient, StringComparison.Ordinal)) return;
             if (SeasonMusic.IsReserved(ambient)) return;
             var picked = Choose(music, (Season)view.Season, ambient);

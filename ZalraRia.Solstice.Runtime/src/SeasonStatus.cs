@@ -177,19 +177,19 @@ public static class SeasonStatus
         bool cool = player.InInterior() || player.InShelter()
             || EnvMan.IsCold() || EnvMan.IsFreezing();
         int clothes = WarmClothes(player);
-        bool winterFood = Cooling(player);
+        bool coolingFood = Cooling(player);
         // The rule decides whether two warm items are enough to overheat. This flag is passed to
         // both the meter and the overheating check.
-        bool ice = rule != null && rule.OverheatIn2WarmClothes;
+        bool seasonOverheats = rule != null && rule.OverheatIn2WarmClothes;
 
         // The meter's target is computed before the drop check, so the meter can read a value even
         // while the overheat effect is absent.
         ShownHeat = HeatMeter.Target(
             Plugin.Settings != null && Plugin.Settings.Get<bool>(SolsticeSettings.Visuals.HeatMeter) && effects && SolsticeSeasons.WarmOverheat,
-            ice, cool, clothes, winterFood);
+            seasonOverheats, cool, clothes, coolingFood);
 
         if (!effects || rule == null || !SolsticeSeasons.WarmOverheat
-            || !ClimateRules.Overheating(true, ice, cool, clothes, winterFood))
+            || !ClimateRules.Overheating(true, seasonOverheats, cool, clothes, coolingFood))
         {
             Drop<SE_Stats>(seman, ref overheatLive);
             return;

@@ -133,11 +133,11 @@ namespace ZalraRia.Solstice.Runtime
             try
             {
                 float cover = ReadCover();
-                int value = Milli(cover);
+                int coverMilli = Milli(cover);
                 int currentStep = SeasonGround.FrostStep(cover);
                 // Nothing to do: the same step and thousandths of cover are applied, and clutter,
                 // terrain and textures have all caught up.
-                if (!dirty && currentStep == desiredStep && value == targetMilli && clutterMilli == value && terrainMilli == value && TexturesIdle())
+                if (!dirty && currentStep == desiredStep && coverMilli == targetMilli && clutterMilli == coverMilli && terrainMilli == coverMilli && TexturesIdle())
                 {
                     return;
                 }
@@ -145,10 +145,10 @@ namespace ZalraRia.Solstice.Runtime
                 Stopwatch frame = Stopwatch.StartNew();
                 // A pass begins on Invalidate, on a new frost step, or on any change of cover in
                 // thousandths. The begin frame does nothing else.
-                bool begin = dirty || currentStep != desiredStep || value != targetMilli;
+                bool begin = dirty || currentStep != desiredStep || coverMilli != targetMilli;
                 if (begin)
                 {
-                    BeginPass(cover, currentStep, value);
+                    BeginPass(cover, currentStep, coverMilli);
                     if (debugLog)
                     {
                         beginTicks += frame.ElapsedTicks;
@@ -160,14 +160,14 @@ namespace ZalraRia.Solstice.Runtime
                 bool dirtyWork = begin;
                 // Clutter runs one frame after the begin. It is skipped while cover is zero and
                 // nothing was ever changed.
-                if (!begin && clutterMilli != value)
+                if (!begin && clutterMilli != coverMilli)
                 {
-                    if (value > 0 || bases.Count > 0)
+                    if (coverMilli > 0 || bases.Count > 0)
                     {
                         ApplyClutter(cover);
                     }
 
-                    clutterMilli = value;
+                    clutterMilli = coverMilli;
                     dirtyWork = true;
                 }
 
@@ -202,7 +202,7 @@ namespace ZalraRia.Solstice.Runtime
                     }
 
                     // Terrain waits for a later frame once this one has used 30 ms.
-                    if (terrainMilli != value && frame.Elapsed.TotalMilliseconds < 30.0)
+                    if (terrainMilli != coverMilli && frame.Elapsed.TotalMilliseconds < 30.0)
                     {
                         PumpTerrain();
                     }
@@ -220,7 +220,7 @@ namespace ZalraRia.Solstice.Runtime
 
                 Note(frame.Elapsed.TotalMilliseconds);
                 // The pass is complete once textures, clutter and terrain all match the target.
-                if (TexturesIdle() && clutterMilli == value && terrainMilli == value)
+                if (TexturesIdle() && clutterMilli == coverMilli && terrainMilli == coverMilli)
                 {
                     FinishPass(true);
                 }

@@ -203,21 +203,21 @@ namespace ZalraRia.Solstice.Runtime
             // that clock's anchor inside SeasonClockSync.Advance, so another client's snapshot and
             // this one's reading of the same day agree; nothing here asks whether a host is present.
             View = Revision.Stamp(SeasonView.FromClock(clock.Value, heldNow));
-            Season season2 = (Season)View.Season;
+            Season shown = (Season)View.Season;
 
             // With the mod switched off the days, the names and the effects are kept,
             // and the world stops acting on them.
-            Effects = settings.Get(SolsticeSettings.General.Enabled) ? Table[(int)season2] : null;
+            Effects = settings.Get(SolsticeSettings.General.Enabled) ? Table[(int)shown] : null;
 
             // lastSeason is null after a Clear or a missing clock, so the first season published
             // after either never raises SeasonChanged; only a move between two published seasons
             // does.
             Season? previous = lastSeason;
-            lastSeason = season2;
+            lastSeason = shown;
 
             // Protection is reset on every publish, not only on a season change.
             SeasonProtection.Reset();
-            if (previous.HasValue && previous.Value != season2) { OnSeasonChanged(season2, settings); }
+            if (previous.HasValue && previous.Value != shown) { OnSeasonChanged(shown, settings); }
         }
 
         static void ReadSettings(SolsticeConfig settings)

@@ -91,8 +91,8 @@ namespace ZalraRia.Solstice.Audio
 
             string[] keys = Keys(season);
             int best = -1;
-            int key = int.MaxValue;
-            int score = int.MinValue;
+            int bestKey = int.MaxValue;
+            int bestRank = int.MinValue;
             int limit = count < tracks.Length ? count : tracks.Length;
             for (int i = 0; i < limit; i++)
             {
@@ -100,19 +100,19 @@ namespace ZalraRia.Solstice.Audio
                 if (!track.Enabled || track.Name.Length == 0 || IsReserved(track.Name))
                     continue;
 
-                int rank = KeyIndex(keys, track.Name);
-                if (rank < 0)
+                int keyIndex = KeyIndex(keys, track.Name);
+                if (keyIndex < 0)
                     continue;
 
-                int value = Rank(season, track);
-                if (best < 0 || rank < key
-                    || (rank == key && value > score)
-                    || (rank == key && value == score
+                int rank = Rank(season, track);
+                if (best < 0 || keyIndex < bestKey
+                    || (keyIndex == bestKey && rank > bestRank)
+                    || (keyIndex == bestKey && rank == bestRank
                         && string.Compare(track.Name, tracks[best].Name, StringComparison.OrdinalIgnoreCase) < 0))
                 {
                     best = i;
-                    key = rank;
-                    score = value;
+                    bestKey = keyIndex;
+                    bestRank = rank;
                 }
             }
 

@@ -13,11 +13,11 @@ namespace ZalraRia.Solstice.Config
         /// The section name is shared by every key in the group; changing it renames the stored
         /// settings.
         /// </summary>
-        private const string S = "General";
+        private const string Section = "General";
 
         internal GeneralSettings()
         {
-            Enabled = SolsticeSetting.Toggle(S, "Enabled", true, SettingScope.ServerAuthoritative,
+            Enabled = SolsticeSetting.Toggle(Section, "Enabled", true, SettingScope.ServerAuthoritative,
                 "Off: no season effects and no seasonal weather; the world runs on the game's own rules. The season is still reported to other mods.");
         }
 
@@ -31,7 +31,7 @@ namespace ZalraRia.Solstice.Config
     /// <summary>The seasons' lengths, one per season, defaulting to the season effects' defaults.</summary>
     public sealed class CalendarSettings
     {
-        private const string S = "Calendar";
+        private const string Section = "Calendar";
         /// <summary>
         /// Indexed by the season's integer value, so seasons must number from 0 to 3.
         /// </summary>
@@ -42,7 +42,7 @@ namespace ZalraRia.Solstice.Config
             // Each length defaults to the season effects' default and must lie within 1 to 100, or
             // composition fails.
             foreach (var season in Seasons.All)
-                days[(int)season] = SolsticeSetting.Integer(S, $"Days In {season}", SeasonEffects.Defaults(season).DaysInSeason, 1, 100, SettingScope.ServerAuthoritative,
+                days[(int)season] = SolsticeSetting.Integer(Section, $"Days In {season}", SeasonEffects.Defaults(season).DaysInSeason, 1, 100, SettingScope.ServerAuthoritative,
                     $"Length of {season.ToString().ToLowerInvariant()} in in-game days. The year is the four seasons in turn. The season already underway keeps its start day. A shorter length can end it on the next morning, and the new lengths apply to the seasons that follow.");
         }
 
@@ -156,34 +156,34 @@ namespace ZalraRia.Solstice.Config
     /// <summary>Crop protection and winter freezing. The host or server sets these for everyone.</summary>
     public sealed class ProtectionSettings
     {
-        private const string S = "Protection";
+        private const string Section = "Protection";
 
         internal ProtectionSettings()
         {
-            HeatProtectsCrops = SolsticeSetting.Toggle(S, "Heat Protects Crops", true, SettingScope.ServerAuthoritative,
+            HeatProtectsCrops = SolsticeSetting.Toggle(Section, "Heat Protects Crops", true, SettingScope.ServerAuthoritative,
                 "On: crops near a fire (heat) do not die of cold in a winter that stops growth.");
-            ShieldProtects = SolsticeSetting.Toggle(S, "Shield Generator Protects", true, SettingScope.ServerAuthoritative,
+            ShieldProtects = SolsticeSetting.Toggle(Section, "Shield Generator Protects", true, SettingScope.ServerAuthoritative,
                 "On: places inside a shield generator dome are outside the seasonal effects, good and bad.");
-            ShieldWinterOnly = SolsticeSetting.Toggle(S, "Shield Generator Protects In Winter Only", true, SettingScope.ServerAuthoritative,
+            ShieldWinterOnly = SolsticeSetting.Toggle(Section, "Shield Generator Protects In Winter Only", true, SettingScope.ServerAuthoritative,
                 "On: the dome protects in winter only. Off: it protects in every season.");
             // Prefab names in the default must survive WinterCrops.Normalize unchanged, or
             // composition fails.
-            WinterHardyCrops = SolsticeSetting.Text(S, "Winter Hardy Crops", "Pickable_Carrot,Pickable_Barley,Pickable_Barley_Wild,Pickable_Flax,Pickable_Flax_Wild,Pickable_Thistle,Pickable_Mushroom_Magecap",
+            WinterHardyCrops = SolsticeSetting.Text(Section, "Winter Hardy Crops", "Pickable_Carrot,Pickable_Barley,Pickable_Barley_Wild,Pickable_Flax,Pickable_Flax_Wild,Pickable_Thistle,Pickable_Mushroom_Magecap",
                 SettingScope.ServerAuthoritative, "Grown crop prefab names, separated by commas, whose plants live through a winter that stops growth. Plants that tolerate cold always do.", WinterCrops.Normalize);
-            CropsPerish = SolsticeSetting.Toggle(S, "Crops Perish", true, SettingScope.ServerAuthoritative,
+            CropsPerish = SolsticeSetting.Toggle(Section, "Crops Perish", true, SettingScope.ServerAuthoritative,
                 "On: ripe crops on the control list can freeze and perish in a winter that stops growth. The host or server sets this for everyone. A crop that perishes drops its normal harvest at the crop. A crop that survives stays ripe to pick.");
             // Day 1 to 100, matching the range of a season's length; a day beyond the winter's
             // length is never reached.
-            PerishFromDay = SolsticeSetting.Integer(S, "Perish From Day", 3, 1, 100, SettingScope.ServerAuthoritative,
+            PerishFromDay = SolsticeSetting.Integer(Section, "Perish From Day", 3, 1, 100, SettingScope.ServerAuthoritative,
                 "The winter day a controlled crop starts freezing. Earlier days it is only out in the cold. The host or server sets this for everyone.");
             // 0 to 3600 seconds; 0 gives no grace period.
-            FreezeSeconds = SolsticeSetting.Number(S, "Freeze Seconds", 120f, 0f, 3600f, SettingScope.ServerAuthoritative,
+            FreezeSeconds = SolsticeSetting.Number(Section, "Freeze Seconds", 120f, 0f, 3600f, SettingScope.ServerAuthoritative,
                 "How many real seconds a controlled crop freezes before it either survives or perishes. Sleep and time skips do not shorten this grace period. The host or server sets this for everyone.");
             // A probability from 0 to 1; the default 0.33 keeps about one crop in three ripe.
-            WinterHarvestChance = SolsticeSetting.Number(S, "Winter Harvest Chance", 0.33f, 0f, 1f, SettingScope.ServerAuthoritative,
+            WinterHarvestChance = SolsticeSetting.Number(Section, "Winter Harvest Chance", 0.33f, 0f, 1f, SettingScope.ServerAuthoritative,
                 "The chance, from 0 to 1, that a controlled crop stays ripe after it finishes freezing. The host or server sets this for everyone. 0 always perishes. 1 always stays ripe.");
             // This default is also checked against WinterCrops.Normalize at composition.
-            CropsToControl = SolsticeSetting.Text(S, "Crops To Control", "Pickable_Barley,Pickable_Barley_Wild,Pickable_Dandelion,Pickable_Flax,Pickable_Flax_Wild,Pickable_SeedCarrot,Pickable_SeedOnion,Pickable_SeedTurnip,Pickable_Thistle,Pickable_Turnip",
+            CropsToControl = SolsticeSetting.Text(Section, "Crops To Control", "Pickable_Barley,Pickable_Barley_Wild,Pickable_Dandelion,Pickable_Flax,Pickable_Flax_Wild,Pickable_SeedCarrot,Pickable_SeedOnion,Pickable_SeedTurnip,Pickable_Thistle,Pickable_Turnip",
                 SettingScope.ServerAuthoritative, "Prefab names, separated by commas, of ripe crops that can freeze and perish. The host or server sets this for everyone.", WinterCrops.Normalize);
         }
 
@@ -214,17 +214,17 @@ namespace ZalraRia.Solstice.Config
     /// <summary>The season status, warm clothes and the cooling foods. The host or server sets these for everyone.</summary>
     public sealed class ClimateSettings
     {
-        private const string S = "Climate";
+        private const string Section = "Climate";
 
         internal ClimateSettings()
         {
-            SeasonStatus = SolsticeSetting.Toggle(S, "Season Status", true, SettingScope.ServerAuthoritative,
+            SeasonStatus = SolsticeSetting.Toggle(Section, "Season Status", true, SettingScope.ServerAuthoritative,
                 "On: the season's status effect applies outdoors, except in the Ashlands and the Deep North. The host or server sets this for everyone. A shield dome does not block it.");
-            WarmClothesOverheat = SolsticeSetting.Toggle(S, "Warm Clothes Overheat", true, SettingScope.ServerAuthoritative,
+            WarmClothesOverheat = SolsticeSetting.Toggle(Section, "Warm Clothes Overheat", true, SettingScope.ServerAuthoritative,
                 "On: two or more frost-resistant clothes in a hot season slow stamina and Eitr recovery, unless the player is indoors, sheltered, in cold weather or has eaten a cooling food. The host or server sets this for everyone.");
             // The list holds both a prefab name and a localisation token, so either form of the
             // food can match.
-            CoolingFoods = SolsticeSetting.Text(S, "Cooling Foods", "Eyescream,$item_eyescream", SettingScope.ServerAuthoritative,
+            CoolingFoods = SolsticeSetting.Text(Section, "Cooling Foods", "Eyescream,$item_eyescream", SettingScope.ServerAuthoritative,
                 "Food names or prefab names, separated by commas, that stop the warm-clothes overheat. The host or server sets this for everyone. The default is Eyescream.", WinterCrops.Normalize);
         }
 
@@ -243,12 +243,12 @@ namespace ZalraRia.Solstice.Config
     /// <summary>The client-local notice toggle: the message at the start of a season.</summary>
     public sealed class NoticeSettings
     {
-        private const string S = "Notices";
+        private const string Section = "Notices";
 
         internal NoticeSettings()
         {
             // Local scope means Decide never blocks this toggle, whatever the server.
-            SeasonMessage = SolsticeSetting.Toggle(S, "Season Message", true, SettingScope.Local,
+            SeasonMessage = SolsticeSetting.Toggle(Section, "Season Message", true, SettingScope.Local,
                 "A center message when a new season starts. Local to this player.");
         }
 
@@ -262,23 +262,23 @@ namespace ZalraRia.Solstice.Config
     /// <summary>The client-local visual toggles: each player picks the season's look without touching the server.</summary>
     public sealed class VisualSettings
     {
-        private const string S = "Visuals";
+        private const string Section = "Visuals";
 
         internal VisualSettings()
         {
-            WorldTint = SolsticeSetting.Toggle(S, "World Tint", true, SettingScope.Local,
+            WorldTint = SolsticeSetting.Toggle(Section, "World Tint", true, SettingScope.Local,
                 "Solstice colors grass, leaves and the ground for the season on this client. Spring and summer stay green and fall turns leaves amber. Winter color follows Snow Cover. Local to this player. The server does not override it. Takes effect at once. Off restores the game's colors.");
-            SnowCover = SolsticeSetting.Toggle(S, "Snow Cover", true, SettingScope.Local,
+            SnowCover = SolsticeSetting.Toggle(Section, "Snow Cover", true, SettingScope.Local,
                 "In winter, Solstice covers Meadows, Black Forest, Swamp and Plains ground with the game's mountain snow, following the winter day. Grass thins and turns frosty, flowers drop out, and leaves take a light snow while trunks stay brown. Open ground stays a little under full mountain white. It also raises the game's own snow level on materials that already have one. Local to this player. The server does not override it. Solstice does not save snow onto buildings and does not add a snow mesh. Takes effect at once. Off restores the ground, the grass and the textures.");
-            FrozenWater = SolsticeSetting.Toggle(S, "Frozen Water", true, SettingScope.Local,
+            FrozenWater = SolsticeSetting.Toggle(Section, "Frozen Water", true, SettingScope.Local,
                 "On the winter days when shallow water freezes, Solstice tints the shallow color, and the top color and foam when the water has them, toward an icy blue. The water stays partly transparent, and the ripples are spaced out. Local to this player. The server does not override it. A missing property is left as it is. Solstice does not add ice you can walk on. Takes effect at once. Off restores the water.");
-            MinimapTint = SolsticeSetting.Toggle(S, "Minimap Tint", true, SettingScope.Local,
+            MinimapTint = SolsticeSetting.Toggle(Section, "Minimap Tint", true, SettingScope.Local,
                 "Solstice tints the small map and the large map for the season. Terrain, pins and fog stay the game's. Local to this player. The server does not override it. Takes effect at once. Off restores the maps.");
-            SeasonIndicator = SolsticeSetting.Toggle(S, "Season Indicator", true, SettingScope.Local,
+            SeasonIndicator = SolsticeSetting.Toggle(Section, "Season Indicator", true, SettingScope.Local,
                 "Solstice shows the current season and day in a small plate under the compass. Local to this player. The server does not override it. The plate stays off the compass and the status effect row. Takes effect at once.");
-            SeasonIcons = SolsticeSetting.Toggle(S, "Season Icons", true, SettingScope.Local,
+            SeasonIcons = SolsticeSetting.Toggle(Section, "Season Icons", true, SettingScope.Local,
                 "Solstice draws a small mark for the season on the season plate and on the season status. The marks are drawn by Solstice in the Cyribex colors. Local to this player. The server does not override it. Takes effect at once. Off removes the mark from the plate. Winter keeps the Solstice winter mark on the status so it stays visible on a bright sky. Other seasons use the game's status icon.");
-            HeatMeter = SolsticeSetting.Toggle(S, "Heat Meter", true, SettingScope.Local,
+            HeatMeter = SolsticeSetting.Toggle(Section, "Heat Meter", true, SettingScope.Local,
                 "Solstice shows a small meter of warm-clothes heat in a hot season. It fills while frost-resistant clothes are worn outdoors and empties indoors, in shelter, in cold weather, or after a cooling food. Two or more pieces is the overheat that slows stamina and Eitr recovery. Local to this player. The server does not override it. The meter stays off the compass, the status row, notices and the hotbar. Takes effect at once. A narrow window leaves the word off when it would be smaller than 8 pixels, and a window at least 1280 wide keeps the word.");
         }
 
@@ -305,11 +305,11 @@ namespace ZalraRia.Solstice.Config
     /// <summary>The client-local music toggle: the seasonal music choice.</summary>
     public sealed class MusicSettings
     {
-        private const string S = "Music";
+        private const string Section = "Music";
 
         internal MusicSettings()
         {
-            SeasonalMusic = SolsticeSetting.Toggle(S, "Seasonal Music", true, SettingScope.Local,
+            SeasonalMusic = SolsticeSetting.Toggle(Section, "Seasonal Music", true, SettingScope.Local,
                 "Solstice plays one of the game's own music tracks for the season, such as a brighter plains or meadow track in summer and a quieter mountain or Deep North track in winter. Combat, bosses, locations, sailing, morning, evening and the home track are left alone. Local to this player. The server does not override it. Takes effect at once. Off returns to the game's music. A dedicated server does not play music.");
         }
 
@@ -323,12 +323,12 @@ namespace ZalraRia.Solstice.Config
     /// <summary>The Solstice cheats.</summary>
     public sealed class CheatSettings
     {
-        private const string S = "Cheats";
+        private const string Section = "Cheats";
 
         internal CheatSettings()
         {
             // Fully qualified because the property being set has the same name as the enum type.
-            SeasonOverride = SolsticeSetting.CheatChoice(S, "Season Override", global::ZalraRia.Solstice.Config.SeasonOverride.Off, "Holds the world in one season for everyone, whatever the calendar says (Off lets the calendar run). Spring, Summer, Fall or Winter.");
+            SeasonOverride = SolsticeSetting.CheatChoice(Section, "Season Override", global::ZalraRia.Solstice.Config.SeasonOverride.Off, "Holds the world in one season for everyone, whatever the calendar says (Off lets the calendar run). Spring, Summer, Fall or Winter.");
         }
 
         /// <summary>The season held for everyone, or off.</summary>

@@ -36,7 +36,7 @@ namespace ZalraRia.Solstice.Visuals {
             // Width is clamped to the parent; height is never clamped.
             if (parentWidth > 0f && width > parentWidth) width = parentWidth;
             float left = SeasonHudLayout.Left(parentWidth, width);
-            const float m = 6f;
+            const float margin = 6f;
             const float indicatorPad = 6f;
             const float loadedWeatherBottom = 14f;
 
@@ -50,12 +50,12 @@ namespace ZalraRia.Solstice.Visuals {
             top = reservedFloor > loadedWeatherBottom ? reservedFloor : loadedWeatherBottom;
             // One step below the status column. It is not rechecked here; the final test below
             // catches a remaining overlap.
-            if (Hits(left, top, width, height, status)) top = status.Bottom + m;
+            if (Hits(left, top, width, height, status)) top = status.Bottom + margin;
             // Notices only move the meter sideways, never down.
             Shift(ref left, top, width, height, notices, parentWidth);
             if (Hits(left, top, width, height, hotbar)) {
                 // The strip one margin above the hotbar.
-                float strip = hotbar.Top - m - height;
+                float strip = hotbar.Top - margin - height;
                 // The strip is taken only when it clears the hotbar, the element above and the
                 // status column. Notices are left to the final test.
                 if (strip >= 0f && !Hits(left, strip, width, height, hotbar)
