@@ -155,10 +155,10 @@ namespace ZalraRia.Solstice.Runtime
             if (!SeasonSky.DimsLowlandClear(name)) return;
             // Daytime sun, ambient, fog and light are scaled by 0.84, 0.88, 0.90 and 0.82 only for
             // the names SeasonSky selects.
-            clone.m_sunColorDay = ScaleColor(clone.m_sunColorDay, 0.84f);
-            clone.m_ambColorDay = ScaleColor(clone.m_ambColorDay, 0.88f);
-            clone.m_fogColorSunDay = ScaleColor(clone.m_fogColorSunDay, 0.90f);
-            clone.m_lightIntensityDay = SeasonSky.Scale(clone.m_lightIntensityDay, 0.82f);
+            clone.m_sunColorDay = ScaleColor(clone.m_sunColorDay, SeasonSky.ClearDaySun);
+            clone.m_ambColorDay = ScaleColor(clone.m_ambColorDay, SeasonSky.ClearDayAmbient);
+            clone.m_fogColorSunDay = ScaleColor(clone.m_fogColorSunDay, SeasonSky.ClearDayFogSun);
+            clone.m_lightIntensityDay = SeasonSky.Scale(clone.m_lightIntensityDay, SeasonSky.ClearDayIntensity);
         }
 
         private static Color ScaleColor(Color color, float factor)

@@ -116,7 +116,7 @@ public static class SeasonIndicator
             !CyribexHeadless.AllowsUi || Player.m_localPlayer == null) return false;
         // Season indexes the four-entry sprite cache and is cast to Season in Write, so anything
         // outside 0..3 is not shown.
-        if (view.Season < 0 || view.Season >= 4) return false;
+        if (view.Season < 0 || view.Season >= Seasons.Count) return false;
         if (!settings.Get<bool>(SolsticeSettings.Visuals.SeasonIndicator)) return false;
         if (!CrucibleUiPlugin.Active || KitWindows.HudBlocked) return false;
         if (Hud.IsUserHidden() ||
@@ -135,11 +135,11 @@ public static class SeasonIndicator
         RectTransform parent = Root();
         // -1 means "no occupancy known" and is passed on to SeasonHudLayout.Place as is.
         if (parent == null || ZalraRia.Cyribex.Crucible.Plugin.Services == null) return -1f;
-        // 188 is the plate width; the same 188 goes to Place, so the span checked here matches
-        // where the plate lands.
-        float left = SeasonHudLayout.Left(parent.rect.width, 188f);
+        // The plate width also goes to Place, so the span checked here matches where the plate
+        // lands.
+        float left = SeasonHudLayout.Left(parent.rect.width, SeasonHudLayout.ChipWidth);
         return KitHudOccupancy.Lowest(ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities,
-            "com.cyribex.solstice", left, left + 188f);
+            "com.cyribex.solstice", left, left + SeasonHudLayout.ChipWidth);
     }
 
     private static void Layout(SeasonView view, bool icons, float occupied)
@@ -167,7 +167,7 @@ public static class SeasonIndicator
         // placing the plate at the left edge.
         if (width < 1f) return;
 
-        HudBox box = SeasonHudLayout.Place(width, 188f, 24f, occupied,
+        HudBox box = SeasonHudLayout.Place(width, SeasonHudLayout.ChipWidth, SeasonHudLayout.ChipHeight, occupied,
             StatusRow(parent));
         plate.anchorMin = plate.anchorMax = plate.pivot = new Vector2(0f, 1f);
         plate.sizeDelta = new Vector2(box.Width, box.Height);

@@ -10,8 +10,8 @@ namespace ZalraRia.Solstice.Runtime;
 // Icons are drawn in code and generated lazily, only where UI is allowed.
 public static class SeasonMarks
 {
-    private static readonly Texture2D[] textures = new Texture2D[4];
-    private static readonly Sprite[] sprites = new Sprite[4];
+    private static readonly Texture2D[] textures = new Texture2D[Seasons.Count];
+    private static readonly Sprite[] sprites = new Sprite[Seasons.Count];
     private static Texture2D heatTexture;
     private static Sprite heatSprite;
 
@@ -36,8 +36,8 @@ public static class SeasonMarks
         textures[index] = Texture(pixels, "SolsticeSeason" + season);
         // 32 pixels per unit on a 32 by 32 texture makes the sprite one unit across; the sliced
         // plate scales it to 18 pixels.
-        sprites[index] = Sprite.Create(textures[index], new Rect(0, 0, 32, 32),
-            new Vector2(.5f, .5f), 32f);
+        sprites[index] = Sprite.Create(textures[index], new Rect(0, 0, SeasonIcon.Size, SeasonIcon.Size),
+            new Vector2(.5f, .5f), SeasonIcon.Size);
         return sprites[index];
     }
 
@@ -46,14 +46,14 @@ public static class SeasonMarks
         if (!CyribexHeadless.AllowsUi) return null;
         if (heatSprite != null) return heatSprite;
         heatTexture = Texture(SeasonIcon.DrawHeat(), "SolsticeHeat");
-        heatSprite = Sprite.Create(heatTexture, new Rect(0, 0, 32, 32),
-            new Vector2(.5f, .5f), 32f);
+        heatSprite = Sprite.Create(heatTexture, new Rect(0, 0, SeasonIcon.Size, SeasonIcon.Size),
+            new Vector2(.5f, .5f), SeasonIcon.Size);
         return heatSprite;
     }
 
     private static Texture2D Texture(byte[] pixels, string name)
     {
-        Texture2D texture = new Texture2D(32, 32, TextureFormat.RGBA32, false);
+        Texture2D texture = new Texture2D(SeasonIcon.Size, SeasonIcon.Size, TextureFormat.RGBA32, false);
         texture.name = name;
         texture.wrapMode = TextureWrapMode.Clamp;
         texture.filterMode = FilterMode.Bilinear;

@@ -71,7 +71,7 @@ namespace ZalraRia.Solstice.Runtime
             var view = SolsticeSeasons.View;
             // Seasons outside 0 to 3 cannot be cast to Season safely, so they leave the vanilla
             // choice in place.
-            if (!view.Available || view.Season < 0 || view.Season >= 4) return;
+            if (!view.Available || view.Season < 0 || view.Season >= Seasons.Count) return;
             var env = EnvMan.instance;
             var ambient = env != null ? env.GetAmbientMusic() : null;
             if (string.IsNullOrEmpty(ambient) || !string.Equals(result.m_name, ambient, StringComparison.Ordinal)) return;

@@ -205,8 +205,8 @@ public static class SeasonStatus
 
         // The regen penalties and texts are written every tick because the game may alter the live
         // copy, and a language change must show up.
-        effect.m_staminaRegenMultiplier = 0.8f;
-        effect.m_eitrRegenMultiplier = 0.8f;
+        effect.m_staminaRegenMultiplier = ClimateRules.OverheatRegen;
+        effect.m_eitrRegenMultiplier = ClimateRules.OverheatRegen;
         effect.m_name = SolsticeText.Text("status_overheat");
         effect.m_tooltip = SolsticeText.Text("status_overheat_tip");
         effect.m_ttl = 0f;
@@ -376,8 +376,8 @@ public static class SeasonStatus
             overheatTemplate = ScriptableObject.CreateInstance<SE_Stats>();
             overheatTemplate.name = OverheatKey;
             overheatTemplate.m_name = OverheatKey;
-            overheatTemplate.m_staminaRegenMultiplier = 0.8f;
-            overheatTemplate.m_eitrRegenMultiplier = 0.8f;
+            overheatTemplate.m_staminaRegenMultiplier = ClimateRules.OverheatRegen;
+            overheatTemplate.m_eitrRegenMultiplier = ClimateRules.OverheatRegen;
             overheatTemplate.m_ttl = 0f;
             overheatTemplate.hideFlags = HideFlags.DontUnloadUnusedAsset;
         }

@@ -20,12 +20,12 @@ public static class SeasonVisuals
     /// The three world colour target bits. ColorMask adds bit 8, so _Color is kept for that target
     /// too, though Paint writes _Color only for the first three.
     /// </summary>
-    private const int WorldColor = 1 << 0 | 1 << 1 | 1 << 2;
-    private const int ColorMask = WorldColor | 1 << 8;
+    private const VisualTarget WorldColor = VisualTarget.Grass | VisualTarget.Leaf | VisualTarget.Terrain;
+    private const VisualTarget ColorMask = WorldColor | VisualTarget.WaterSurface;
     /// <summary>
     /// Any of these bits counts a material as water in the log summary.
     /// </summary>
-    private const int WaterMask = 1 << 4 | 1 << 5 | 1 << 6 | 1 << 7 | 1 << 8;
+    private const VisualTarget WaterMask = VisualTarget.ShallowWater | VisualTarget.WaterTop | VisualTarget.WaterFoam | VisualTarget.WaterRipple | VisualTarget.WaterSurface;
 
     private static CyribexLog? log;
     private static readonly Dictionary<int, Kept> cache = new();
@@ -121,12 +121,12 @@ public static class SeasonVisuals
             return;
         }
 
-        colorId = Shader.PropertyToID("_Color");
-        snowId = Shader.PropertyToID("_SnowLevel");
-        shallowId = Shader.PropertyToID("_ColorBottomShallow");
-        topId = Shader.PropertyToID("_ColorTop");
-        foamId = Shader.PropertyToID("_FoamColor");
-        rippleId = Shader.PropertyToID("_RippleDistance");
+        colorId = Shader.PropertyToID(SeasonShader.Color);
+        snowId = Shader.PropertyToID(SeasonShader.SnowLevel);
+        shallowId = Shader.PropertyToID(SeasonShader.Shallow);
+        topId = Shader.PropertyToID(SeasonShader.Top);
+        foamId = Shader.PropertyToID(SeasonShader.Foam);
+        rippleId = Shader.PropertyToID(SeasonShader.Ripple);
         ready = true;
         dirty = true;
     }
@@ -158,7 +158,7 @@ public static class SeasonVisuals
         SolsticeConfig? config = Plugin.Settings;
         SeasonView view = SolsticeSeasons.View;
         // Only seasons 0 to 3 can be cast to Season; anything else counts as no season.
-        if (config == null || !config.Get(SolsticeSettings.General.Enabled) || !view.Available || view.Season is < 0 or > 3)
+        if (config == null || !config.Get(SolsticeSettings.General.Enabled) || !view.Available || view.Season is < 0 or >= Seasons.Count)
         {
             if (applied)
             {
@@ -338,7 +338,7 @@ public static class SeasonVisuals
                 {
                     Material = material,
                     Target = target,
-                    Color = (target & (VisualTarget)ColorMask) == 0 ? default : material.GetColor(colorId),
+                    Color = (target & ColorMask) == 0 ? default : material.GetColor(colorId),
                     Snow = (target & VisualTarget.Snow) == 0 ? 0f : material.GetFloat(snowId),
                     Shallow = (target & VisualTarget.ShallowWater) == 0 ? default : material.GetColor(shallowId),
                     Top = (target & VisualTarget.WaterTop) == 0 ? default : material.GetColor(topId),
@@ -354,7 +354,7 @@ public static class SeasonVisuals
             if ((kept.Target & VisualTarget.Leaf) != 0) leafCount++;
             if ((kept.Target & VisualTarget.Terrain) != 0) terrain++;
             if ((kept.Target & VisualTarget.Snow) != 0) snowCount++;
-            if ((kept.Target & (VisualTarget)WaterMask) != 0) waterCount++;
+            if ((kept.Target & WaterMask) != 0) waterCount++;
         }
 
         drop.Clear();
@@ -429,7 +429,7 @@ public static class SeasonVisuals
         VisualTarget target = kept.Target;
         // Leaf takes precedence over Ground, and Ground over plain World, when a target carries
         // more than one bit.
-        if ((target & (VisualTarget)WorldColor) != 0)
+        if ((target & WorldColor) != 0)
         {
             TintChannel channel = (target & VisualTarget.Leaf) != 0 ? TintChannel.Leaf
                 : (target & VisualTarget.Terrain) != 0 ? TintChannel.Terrain
@@ -453,12 +453,12 @@ public static class SeasonVisuals
 
         if ((target & VisualTarget.WaterTop) != 0)
         {
-            material.SetColor(topId, water ? Ice(kept.Top, frozen, 0.34f) : kept.Top);
+            material.SetColor(topId, water ? Ice(kept.Top, frozen, SeasonTint.SurfaceIceBlend) : kept.Top);
         }
 
         if ((target & VisualTarget.WaterFoam) != 0)
         {
-            material.SetColor(foamId, water ? Ice(kept.Foam, frozen, 0.3f) : kept.Foam);
+            material.SetColor(foamId, water ? Ice(kept.Foam, frozen, SeasonTint.FoamIceBlend) : kept.Foam);
         }
 
         if ((target & VisualTarget.WaterRipple) != 0)

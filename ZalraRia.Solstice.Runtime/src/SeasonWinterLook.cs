@@ -274,7 +274,7 @@ namespace ZalraRia.Solstice.Runtime
             SeasonView view = SolsticeSeasons.View;
             // Cover is zero when the mod or the snow cover option is off, or when the season is
             // unknown or outside 0 to 3.
-            if (config == null || !config.Get<bool>(SolsticeSettings.General.Enabled) || !view.Available || view.Season < 0 || view.Season >= 4 || !config.Get<bool>(SolsticeSettings.Visuals.SnowCover))
+            if (config == null || !config.Get<bool>(SolsticeSettings.General.Enabled) || !view.Available || view.Season < 0 || view.Season >= Seasons.Count || !config.Get<bool>(SolsticeSettings.Visuals.SnowCover))
             {
                 return 0f;
             }
@@ -1054,7 +1054,7 @@ namespace ZalraRia.Solstice.Runtime
                 int biome = (int)item.m_biome;
                 // Only entries whose biome flags are non-zero and lie wholly inside the mask
                 // 1|2|8|16 are changed. For example, flags 3 qualify, but flags 4 or 0 do not.
-                bool overworld = biome != 0 && (biome & ~(1 | 2 | 8 | 16)) == 0;
+                bool overworld = biome != 0 && (biome & ~SeasonGround.SnowBiomes) == 0;
                 bool enabled = baseValue.Enabled;
                 int amount = baseValue.Amount;
                 float min = baseValue.Min;

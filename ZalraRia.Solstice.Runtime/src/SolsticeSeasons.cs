@@ -55,11 +55,11 @@ namespace ZalraRia.Solstice.Runtime
 
         public static bool CropsPerish { get; private set; } = true;
 
-        public static int PerishFromDay { get; private set; } = 3;
+        public static int PerishFromDay { get; private set; } = CropWinter.DefaultPerishDay;
 
-        public static float FreezeSeconds { get; private set; } = 120f;
+        public static float FreezeSeconds { get; private set; } = CropWinter.DefaultFreezeSeconds;
 
-        public static float HarvestChance { get; private set; } = 0.33f;
+        public static float HarvestChance { get; private set; } = CropWinter.DefaultHarvestChance;
 
         public static WinterCrops ControlledCrops { get; private set; } =
             WinterCrops.Parse(SolsticeSettings.Protection.CropsToControl.Default);
@@ -71,7 +71,7 @@ namespace ZalraRia.Solstice.Runtime
         public static string CoolingFoods { get; private set; } = SolsticeSettings.Climate.CoolingFoods.Default;
 
         static readonly SeasonViewRevision Revision = new SeasonViewRevision();
-        static readonly SeasonEffects[] Table = new SeasonEffects[4];
+        static readonly SeasonEffects[] Table = new SeasonEffects[Seasons.Count];
 
         /// <summary>Fires once, when the shown season actually changes.</summary>
         public static event Action<Season> SeasonChanged;
@@ -401,7 +401,7 @@ namespace ZalraRia.Solstice.Runtime
 
             if (meter == null)
             {
-                meter = KitMeter.Create(hudRoot, "Solstice_Heat", Vector2.zero, new Vector2(168f, 18f));
+                meter = KitMeter.Create(hudRoot, "Solstice_Heat", Vector2.zero, new Vector2(HeatMeterLayout.Width, HeatMeterLayout.Height));
                 if (meter == null || meter.Root == null) { return; }
                 Contrast();
             }
@@ -469,11 +469,11 @@ namespace ZalraRia.Solstice.Runtime
             // shownOccupied so the first layout still sees a change.
             if (root == null || Cyribex.Crucible.Plugin.Services == null) { return -1f; }
 
-            // 168 is the meter's width as created in Layout; the two must stay equal for the band
-            // to be measured under the meter's own span.
-            float left = SeasonHudLayout.Left(root.rect.width, 168f);
+            // The meter's width as created in Layout, so the band is measured under the meter's own
+            // span.
+            float left = SeasonHudLayout.Left(root.rect.width, HeatMeterLayout.Width);
             return KitHudOccupancy.Lowest(Cyribex.Crucible.Plugin.Services.Capabilities, "com.cyribex.solstice",
-                left, left + 168f);
+                left, left + HeatMeterLayout.Width);
         }
 
         /// <summary>
@@ -490,7 +490,7 @@ namespace ZalraRia.Solstice.Runtime
             if (words == null) { return; }
 
             words.outlineWidth = 0.28f;
-            words.outlineColor = new Color32(38, 37, 34, 255);
+            words.outlineColor = new Color32(SeasonIcon.CharcoalR, SeasonIcon.CharcoalG, SeasonIcon.CharcoalB, 255);
             words.extraPadding = true;
 
             Outline edge = words.GetComponent<Outline>();
@@ -546,7 +546,7 @@ namespace ZalraRia.Solstice.Runtime
             if (front != null) { rootWidth = front.rect.width; }
 
             size = HeatMeter.LabelFontSize(
-                18f, scale, Screen.width, rootWidth);
+                HeatMeterLayout.Height, scale, Screen.width, rootWidth);
             // The font size is only written when it moves by more than 0.05, to avoid rebuilding
             // the text mesh each frame.
             if (words != null && size > 0f && Math.Abs(words.fontSize - size) > 0.05f)

@@ -35,7 +35,7 @@ namespace ZalraRia.Solstice.Config
         /// <summary>
         /// Indexed by the season's integer value, so seasons must number from 0 to 3.
         /// </summary>
-        private readonly SolsticeSetting<int>[] days = new SolsticeSetting<int>[4];
+        private readonly SolsticeSetting<int>[] days = new SolsticeSetting<int>[Seasons.Count];
 
         internal CalendarSettings()
         {
@@ -174,13 +174,13 @@ namespace ZalraRia.Solstice.Config
                 "On: ripe crops on the control list can freeze and perish in a winter that stops growth. The host or server sets this for everyone. A crop that perishes drops its normal harvest at the crop. A crop that survives stays ripe to pick.");
             // Day 1 to 100, matching the range of a season's length; a day beyond the winter's
             // length is never reached.
-            PerishFromDay = SolsticeSetting.Integer(Section, "Perish From Day", 3, 1, 100, SettingScope.ServerAuthoritative,
+            PerishFromDay = SolsticeSetting.Integer(Section, "Perish From Day", CropWinter.DefaultPerishDay, 1, 100, SettingScope.ServerAuthoritative,
                 "The winter day a controlled crop starts freezing. Earlier days it is only out in the cold. The host or server sets this for everyone.");
             // 0 to 3600 seconds; 0 gives no grace period.
-            FreezeSeconds = SolsticeSetting.Number(Section, "Freeze Seconds", 120f, 0f, 3600f, SettingScope.ServerAuthoritative,
+            FreezeSeconds = SolsticeSetting.Number(Section, "Freeze Seconds", CropWinter.DefaultFreezeSeconds, 0f, 3600f, SettingScope.ServerAuthoritative,
                 "How many real seconds a controlled crop freezes before it either survives or perishes. Sleep and time skips do not shorten this grace period. The host or server sets this for everyone.");
             // A probability from 0 to 1; the default 0.33 keeps about one crop in three ripe.
-            WinterHarvestChance = SolsticeSetting.Number(Section, "Winter Harvest Chance", 0.33f, 0f, 1f, SettingScope.ServerAuthoritative,
+            WinterHarvestChance = SolsticeSetting.Number(Section, "Winter Harvest Chance", CropWinter.DefaultHarvestChance, 0f, 1f, SettingScope.ServerAuthoritative,
                 "The chance, from 0 to 1, that a controlled crop stays ripe after it finishes freezing. The host or server sets this for everyone. 0 always perishes. 1 always stays ripe.");
             // This default is also checked against WinterCrops.Normalize at composition.
             CropsToControl = SolsticeSetting.Text(Section, "Crops To Control", "Pickable_Barley,Pickable_Barley_Wild,Pickable_Dandelion,Pickable_Flax,Pickable_Flax_Wild,Pickable_SeedCarrot,Pickable_SeedOnion,Pickable_SeedTurnip,Pickable_Thistle,Pickable_Turnip",

@@ -54,7 +54,7 @@ public readonly struct SeasonClockView(
             view = default;
             return true;
         }
-        if (tuple.season is < 0 or >= 4) return false;
+        if (tuple.season is < 0 or >= Seasons.Count) return false;
         if (tuple.daysInSeason < 1 || tuple.yearLength < tuple.daysInSeason || tuple.dayInSeason < 0
             || tuple.dayInSeason > tuple.daysInSeason || tuple.dayOfYear < 0 || tuple.dayOfYear > tuple.yearLength) return false;
         // The anchor is the world day on which the current season began. For example, world day

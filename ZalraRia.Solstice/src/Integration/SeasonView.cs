@@ -89,7 +89,7 @@ public readonly struct SeasonView(int season, int dayInSeason, int daysInSeason,
     {
         view = default;
         if (tuple == null) return false;
-        if (tuple.Item1 is < 0 or >= 4) return false;
+        if (tuple.Item1 is < 0 or >= Seasons.Count) return false;
         // Unlike SeasonClockView, a length of 0 is accepted here, so an unavailable view survives
         // the round trip.
         if (tuple.Item3 < 0 || tuple.Item5 < tuple.Item3

@@ -83,9 +83,9 @@ namespace ZalraRia.Solstice.Visuals {
             if (!Hits(left, top, width, height, block)) return;
             // Move right of the block when that fits and is clear, unless the
             // left side fits and the block is not left of the meter.
-            float toLeft = block.Left - 6f - width;
+            float toLeft = block.Left - SeasonHudLayout.Gap - width;
             // The same 6-unit gap on either side of the block.
-            float toRight = block.Right + 6f;
+            float toRight = block.Right + SeasonHudLayout.Gap;
             bool leftFits = toLeft >= 0f && !Hits(toLeft, top, width, height, block);
             if ((parentWidth <= 0f || toRight + width <= parentWidth)
                 && !Hits(toRight, top, width, height, block)) {
