@@ -333,14 +333,13 @@ public static class SeasonStatus
             coolingFoods = WinterCrops.Parse(text);
         }
 
-        var roster = coolingFoods;
         foreach (var food in player.m_foods)
         {
             var item = food?.m_item;
             if (item == null) continue;
             // A food matches by its shared display name or by its drop prefab name, whichever the
             // roster accepts.
-            if (roster.Survives(false, new[] { item.m_shared?.m_name,
+            if (coolingFoods.Survives(false, new[] { item.m_shared?.m_name,
                 item.m_dropPrefab != null ? item.m_dropPrefab.name : null })) return true;
         }
 

@@ -32,7 +32,7 @@ public static partial class SeasonWinterLook
             saved.Clear();
             return;
         }
-        bool leaves = false;
+        bool leaves;
         for (int i = 0; i < materials.Length; i++)
         {
             Material material = materials[i];

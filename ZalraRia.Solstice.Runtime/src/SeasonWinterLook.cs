@@ -493,8 +493,7 @@ namespace ZalraRia.Solstice.Runtime
             // Its texture name is also withheld from selection.
             bool reusedFrost = main != null && IsFrost(main);
             string textureName = main != null && !reusedFrost ? main.name : null;
-            bool leaves = false;
-            if (!SeasonVisualSelection.FrostTexture(shader.name, material.name, textureName, out leaves))
+            if (!SeasonVisualSelection.FrostTexture(shader.name, material.name, textureName, out bool leaves))
             {
                 return;
             }

@@ -48,7 +48,7 @@ public sealed partial class GameHost
         world.m_zones.Add(new WorldGenerator.Zone { m_center = Places["ashlands"], m_radius = 20f, m_biome = Heightmap.Biome.AshLands, m_height = 0.1f });
         world.m_zones.Add(new WorldGenerator.Zone { m_center = Places["deepnorth"], m_radius = 20f, m_biome = Heightmap.Biome.DeepNorth, m_height = 0.1f });
         Keep(new GameObject("ShieldGenerator")).transform.position = Places["shield"];
-        ShieldGenerator shield = built[built.Count - 1].AddComponent<ShieldGenerator>();
+        built[built.Count - 1].AddComponent<ShieldGenerator>();
         Keep(new GameObject("fire_pit")).transform.position = Places["heat"];
         built[built.Count - 1].AddComponent<EffectArea>().m_type = EffectArea.Type.Heat;
 

@@ -62,7 +62,7 @@ namespace UnityEngine
         public NativeArray<T> GetPixelData<T>(int mipLevel) where T : struct
         {
             if (!isReadable) throw new InvalidOperationException("Texture '" + name + "' is not readable.");
-            return new NativeArray<T>((T[])(object)Pixels.Clone());
+            return new NativeArray<T>((T[])Pixels.Clone());
         }
 
         public Color32 GetPixel32(int x, int y)

@@ -7,6 +7,6 @@ namespace ZalraRia.Solstice.Config
     {
         /// <summary>The season this override holds, or null when it is off.</summary>
         public static Season? ToSeason(this SeasonOverride value)
-            => value == SeasonOverride.Off ? (Season?)null : (Season)((int)value - 1);
+            => value == SeasonOverride.Off ? null : (Season)((int)value - 1);
     }
 }

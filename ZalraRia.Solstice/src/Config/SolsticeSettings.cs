@@ -154,11 +154,11 @@ namespace ZalraRia.Solstice.Config
 		/// <inheritdoc />
 		public override object DefaultValue => Default;
 		/// <inheritdoc />
-		public override object SafeValue => hasSafe ? (object)Safe : null;
+		public override object SafeValue => hasSafe ? Safe : null;
 		/// <inheritdoc />
-		public override object Minimum => range.HasValue ? range.Value.Min : (object)null;
+		public override object Minimum => range.HasValue ? range.Value.Min : null;
 		/// <inheritdoc />
-		public override object Maximum => range.HasValue ? range.Value.Max : (object)null;
+		public override object Maximum => range.HasValue ? range.Value.Max : null;
 		/// <inheritdoc />
 		public override object NormalizeBoxed(object value) => value is T typed ? Normalize(typed) : Default;
 	}

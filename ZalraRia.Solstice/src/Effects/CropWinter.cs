@@ -88,7 +88,7 @@ namespace ZalraRia.Solstice.Effects
         /// the anchor day plus the length.
         /// </summary>
         public static bool SurvivedWinter(int savedDay, int anchorDay, int length)
-            => savedDay > anchorDay && (long)savedDay <= (long)anchorDay + length;
+            => savedDay > anchorDay && savedDay <= (long)anchorDay + length;
 
         /// <summary>
         /// Each early exit returns ClearFreeze if a freeze had begun, so the freeze is cancelled.
