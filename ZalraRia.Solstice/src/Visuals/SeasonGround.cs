@@ -65,10 +65,10 @@ namespace ZalraRia.Solstice.Visuals
             // Alpha fades by the same keep factor, so a painted pixel grows more transparent as it
             // turns green.
             float keep = 1f - amount;
-            r = Unit(r * keep);
-            g = Unit(g * keep + 255f * amount);
-            b = Unit(b * keep);
-            a = Unit(a * keep);
+            r = ToByte(r * keep);
+            g = ToByte(g * keep + 255f * amount);
+            b = ToByte(b * keep);
+            a = ToByte(a * keep);
         }
 
         /// <summary>True only for the grass material.</summary>
@@ -247,9 +247,9 @@ namespace ZalraRia.Solstice.Visuals
                     Whiten(ref r, ref g, ref b, amount * 0.9f, 0.91f, 0.95f, 0.98f);
                 }
 
-                rgba[index] = Unit(r * 255f);
-                rgba[index + 1] = Unit(g * 255f);
-                rgba[index + 2] = Unit(b * 255f);
+                rgba[index] = ToByte(r * 255f);
+                rgba[index + 1] = ToByte(g * 255f);
+                rgba[index + 2] = ToByte(b * 255f);
                 rgba[index + 3] = alpha;
             }
         }
@@ -307,7 +307,7 @@ namespace ZalraRia.Solstice.Visuals
         /// <summary>
         /// Rounds and clamps to 0..255, so overshoot from a blend never wraps around.
         /// </summary>
-        private static byte Unit(float value)
+        private static byte ToByte(float value)
         {
             if (value <= 0f)
             {
